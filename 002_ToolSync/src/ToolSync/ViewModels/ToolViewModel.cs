@@ -1,0 +1,305 @@
+/*
+ * Backs the screen that reads and changes settings on a wrench connected over the serial link. On
+ * construction it asks the wrench for its factory details and calibration interval, then for its
+ * clock. It parses the reply into a Tool, stores it through ToolRepository and shows the clock
+ * text. Each update command follows one exchange pattern. It empties ReceivedData, sends one text
+ * command, then polls until the reply text shows up. DataReceived appends every incoming chunk to
+ * ReceivedData, so that string is the state every exchange shares, and only one exchange should
+ * run at a time.
+ */
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using ToolSync.Commands;
+using ToolSync.Data;
+using ToolSync.Models;
+using ToolSync.Services;
+using ToolSync.Stores;
+using ToolSync.Views;
+
+namespace ToolSync.ViewModels
+{
+    public class ToolViewModel : ViewModelBase
+    {
+        private readonly ISerialPortService _serialPortService;
+        private readonly NavigateCommand _navigateCommand;
+        /// <summary>
+        /// Each view model opens its own DatabaseContext and wraps it in a repository, so saves
+        /// made here go through this instance's context only.
+        /// </summary>
+        private DatabaseContext _context;
+        private ToolRepository _toolRepository;
+        /// <summary>
+        /// Grows by appending serial chunks as they arrive. Clearing it before a send is what lets
+        /// a later Contains check see only the reply to that send.
+        /// </summary>
+        private string _receivedData;
+        private Tool _toolInformation;
+        private string _supervisorPassword;
+        private string _toolDateTime;
+        private Visibility _bluetoothNameVisibility;
+
+        public ICommand NavigateToLandingCommand { get; }
+        public ICommand UpdateToolNameCommand { get; }
+        public ICommand UpdateCalibrationIntervalCommand { get; }
+        public ICommand UpdatePasswordCommand { get; }
+        /// <summary>
+        /// Each read of this property builds a fresh RelayCommand bound to UpdateDateTime.
+        /// </summary>
+        public ICommand UpdateDateTimeCommand
+        {
+            get
+            {
+                return new RelayCommand(UpdateDateTime);
+            }
+        }
+
+
+        public string ReceivedData
+        {
+            get => _receivedData;
+            set
+            {
+                if (string.Equals(_receivedData, value, System.StringComparison.Ordinal))
+                    return;
+                _receivedData = value;
+                OnPropertyChanged(nameof(ReceivedData));
+            }
+        }
+
+        public Tool ToolInformation
+        {
+            get => _toolInformation;
+            set
+            {
+                if (object.Equals(_toolInformation, value))
+                    return;
+                _toolInformation = value;
+                OnPropertyChanged(nameof(ToolInformation));
+            }
+        }
+
+        public string SupervisorPassword
+        {
+            get => _supervisorPassword;
+            set
+            {
+                if (string.Equals(_supervisorPassword, value, System.StringComparison.Ordinal))
+                    return;
+                _supervisorPassword = value;
+                OnPropertyChanged(nameof(SupervisorPassword));
+            }
+        }
+
+        public string ToolDateTime
+        {
+            get => _toolDateTime;
+            set
+            {
+                if (string.Equals(_toolDateTime, value, System.StringComparison.Ordinal))
+                    return;
+                _toolDateTime = value;
+                OnPropertyChanged(nameof(ToolDateTime));
+            }
+        }
+
+        public Visibility BluetoothNameVisibility
+        {
+            get => _bluetoothNameVisibility;
+            set
+            {
+                if (_bluetoothNameVisibility == value)
+                    return;
+                _bluetoothNameVisibility = value;
+                OnPropertyChanged(nameof(BluetoothNameVisibility));
+            }
+        }
+
+
+        public ToolViewModel(NavigationStore navigationStore, ISerialPortService serialPortService) : base(serialPortService)
+        {
+            _serialPortService = serialPortService;
+
+            _context = new DatabaseContext();
+            _toolRepository = new ToolRepository(_context);
+
+            // The subscription is made before GetToolInformation sends anything, so no reply chunk
+            // can arrive unseen.
+            _serialPortService.DataReceived += SerialPortService_DataReceived;
+
+            _navigateCommand = new NavigateCommand(navigationStore, serialPortService);
+            NavigateToLandingCommand = new RelayCommand(() => _navigateCommand.Execute("Landing"));
+            UpdateToolNameCommand = new RelayCommand(UpdateToolName);
+            UpdateCalibrationIntervalCommand = new RelayCommand(UpdateCalibrationInterval);
+            UpdatePasswordCommand = new RelayCommand(UpdatePassword);
+
+            // GetToolInformation is async void, so the constructor returns while the wrench is
+            // still answering. ToolInformation stays null until the reply has been parsed.
+            GetToolInformation();
+
+        }
+
+        private async void GetToolInformation()
+        {
+            ReceivedData = string.Empty;
+
+            // The loop exits only once the text "Cal Points" has been received. There is no
+            // timeout, so a silent wrench keeps the method waiting.
+            _serialPortService.SendData("RS:FACTORY");
+
+            while (!ReceivedData.Contains("Cal Points"))
+            {
+                await Task.Delay(10);
+            }
+            // ReceivedData is not cleared here, so the factory reply and the interval reply pile
+            // up in one string, and both are handed to ParseToolInformation together.
+            _serialPortService.SendData("SC:CINT");
+
+            while (!ReceivedData.Contains("CINT"))
+            {
+                await Task.Delay(10);
+            }
+
+            ToolInformation = ParseToolInformation(ReceivedData);
+
+            // Only an exact match with "Bluetooth Low Energy" shows the Bluetooth name field. Any
+            // other comms text, including a different casing, collapses it.
+            if (ToolInformation.CommsType == "Bluetooth Low Energy")
+            {
+                BluetoothNameVisibility = Visibility.Visible;
+            } else
+            {
+                BluetoothNameVisibility = Visibility.Collapsed;
+            }
+            _toolRepository.AddOrUpdateTool(ToolInformation);
+
+            // Cleared before the clock request so the "OK" wait below cannot match text from the
+            // earlier replies.
+            ReceivedData = string.Empty;
+            //get date and time
+            _serialPortService.SendData("DAT:C");
+            while (!ReceivedData.Contains("OK"))
+            {
+                await Task.Delay(10);
+            }
+
+            // Parse the DateTime string
+            ToolDateTime = ReceivedData.Replace("OK:", "").Trim();
+        }
+
+        private async void UpdateToolName()
+        {
+            // The name is checked for length only, so 7 characters pass and 8 are rejected before
+            // anything is sent.
+            if (ToolInformation.BluetoothName.Length > 7)
+            {
+                MessageBox.Show("Bluetooth name must be 7 characters or less.");
+                return;
+            }
+            
+            ReceivedData = string.Empty;
+            _serialPortService.SendData("SC:TN:" + ToolInformation.BluetoothName);
+
+            // Both waits here poll every 5 ms and await between checks, so the UI stays
+            // responsive.
+            while (!ReceivedData.Contains("OK"))
+            {
+                await Task.Delay(5);
+            }
+
+            // Cleared between the two commands so the second wait needs a fresh "OK" rather than
+            // matching the first one.
+            ReceivedData = string.Empty;
+
+            _serialPortService.SendData("SC:COMMS:1");
+
+            while (!ReceivedData.Contains("OK"))
+            {
+                await Task.Delay(5);
+            }
+
+            MessageBox.Show("Tool name updated successfully.");
+            // The name is saved to the database only after both commands have been acknowledged.
+            _toolRepository.AddOrUpdateTool(ToolInformation);
+        }
+
+        private void UpdateCalibrationInterval()
+        {
+            // The interval is counted in months from CalibrationDate. For example, 12 gives a date
+            // one year later. AddMonths clamps to the month's end, so day 31 plus one month into a
+            // 30-day month lands on day 30. An interval of 0 clears the next date.
+            if (ToolInformation.CalibrationInterval != 0)
+            {
+                ToolInformation.NextCalibrationDate = ToolInformation.CalibrationDate.AddMonths(ToolInformation.CalibrationInterval);
+            }
+            else
+            {
+                ToolInformation.NextCalibrationDate = null;
+            }
+
+            // Unlike the name update, the database is written before the wrench confirms the
+            // change.
+            _toolRepository.AddOrUpdateTool(ToolInformation);
+
+            ReceivedData = string.Empty;
+
+            _serialPortService.SendData($"SC:CINT:{ToolInformation.CalibrationInterval}");
+
+
+            // Thread.Sleep blocks the calling thread between checks instead of yielding, and the
+            // loop ends only when "OK" appears.
+            while (!ReceivedData.Contains("OK"))
+            {
+                System.Threading.Thread.Sleep(5);
+            }
+            MessageBox.Show("Calibration interval updated successfully.");
+        }
+
+        private void UpdatePassword()
+        {
+            // Exactly five characters that int.TryParse accepts are required, so "00042" passes
+            // and "1234" fails on length.
+            if (SupervisorPassword.Length != 5 || !int.TryParse(SupervisorPassword, out int _))
+            {
+                MessageBox.Show("Supervisor password must be a 5 digit number between 00000-99999.");
+                return;
+            }
+
+            ReceivedData = string.Empty;
+
+            _serialPortService.SendData($"SC:PASS0:{SupervisorPassword}");
+
+            while (!ReceivedData.Contains("OK"))
+            {
+                System.Threading.Thread.Sleep(5);
+            }
+            MessageBox.Show("Supervisor password updated successfully.");
+        }
+
+        private void UpdateDateTime()
+        {
+            DateTime currentDateTime = DateTime.Now;
+
+            // Every field is two digits, separated by commas, with a two-digit year and a 24-hour
+            // clock. A time of 9:07:05 pm therefore ends in "21,07,05".
+            string formattedDateTime = currentDateTime.ToString("dd,MM,yy,HH,mm,ss");
+            
+            ReceivedData = string.Empty;
+            _serialPortService.SendData($"DAT:S:{formattedDateTime}");
+
+            // No reply is awaited for this command; the message appears straight after the send.
+            MessageBox.Show("Date and time on tool updated successfully.");
+        }
+
+        private void SerialPortService_DataReceived(object sender, string data)
+        {
+            // Chunks can split a reply anywhere, so they are concatenated rather than replaced,
+            // and the Contains checks run against the whole buffer.
+            ReceivedData += data;
+        }
+
+
+    }
+}
