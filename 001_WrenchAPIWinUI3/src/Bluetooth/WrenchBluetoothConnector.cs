@@ -1205,7 +1205,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                                 // For combined presets, the result is NotOk unless both angle and
                                 // torque are Ok. For example, torque Ok with angle NotOk gives
                                 // NotOk.
-                                torqueFasteningDetail.FinalResultStatus = torqueFasteningDetail.AngleResultStatus != Protocal.ProtocolValues.FasteningStatus.Ok || torqueFasteningDetail.TorqueResultStatus != Protocal.ProtocolValues.FasteningStatus.Ok ? Protocal.ProtocolValues.FasteningStatus.NotOk : Protocal.ProtocolValues.FasteningStatus.Ok;
+                                torqueFasteningDetail.FinalResultStatus = torqueFasteningDetail.AngleResultStatus != Protocal.ProtocolValues.FasteningStatus.Pass || torqueFasteningDetail.TorqueResultStatus != Protocal.ProtocolValues.FasteningStatus.Pass ? Protocal.ProtocolValues.FasteningStatus.Fail : Protocal.ProtocolValues.FasteningStatus.Pass;
                             }
                         }
                         tcs.TrySetResult();

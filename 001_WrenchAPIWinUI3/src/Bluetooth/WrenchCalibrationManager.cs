@@ -9,7 +9,7 @@
 using System;
 using System.Globalization;
 using Wrench.API.WinUI3.Models;
-using Wrench.API.WinUI3.Protocal.ProtocolValues;
+using static Wrench.API.WinUI3.Protocal.ProtocolValues;
 
 namespace Wrench.API.WinUI3.Bluetooth
 {

@@ -14,8 +14,8 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
 using Wrench.API.WinUI3.Models;
-using Wrench.API.WinUI3.Protocol.BLEProtocols;
-using Wrench.API.WinUI3.Protocal.ProtocolValues;
+using static Wrench.API.WinUI3.Protocol.BLEProtocols;
+using static Wrench.API.WinUI3.Protocal.ProtocolValues;
 using static Wrench.API.WinUI3.Bluetooth.WrenchFirmwareUpdateManager;
 
 namespace Wrench.API.WinUI3.Bluetooth

@@ -18,7 +18,6 @@ using System.Globalization;
 using static Wrench.API.WinUI3.Protocal.ProtocolValues;
 using Wrench.API.WinUI3.Protocal;
 using System.Threading.Tasks;
-using Wrench.API.WinUI3.Helper.JSon;
 using Wrench.API.WinUI3.Helper;
 using Wrench.API.WinUI3.Helper.Locker;
 
@@ -825,7 +824,7 @@ namespace Wrench.API.WinUI3.Bluetooth
         {
             if(batchSize == 0)
             {
-                if(direction == PresetDirectionAndLock.FORWARDLockEnabled || direction == PresetDirectionAndLock.REVERSELockEnabled || direction == PresetDirectionAndLock.BOTHLockEnabled)
+                if(direction == PresetDirectionAndLock.CWLockEnabled || direction == PresetDirectionAndLock.CCWLockEnabled || direction == PresetDirectionAndLock.BOTHLockEnabled)
                 {
                     return new ErrorCheck { HasError = true, Error = "Lock cannot be enabled if batch count is 0" };
                 }
