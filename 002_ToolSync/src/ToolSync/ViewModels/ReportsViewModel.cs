@@ -353,7 +353,7 @@ namespace ToolSync.ViewModels
         public ReportsViewModel(NavigationStore navigationStore, ISerialPortService serialPortService) :
             base(serialPortService)
         {
-            SerialPortServices = serialPortService;
+            _serialPortService = serialPortService;
             _databaseContext = new DatabaseContext();
             _reportRepository = new ReportRepository(_databaseContext);
             _navigateCommand = new NavigateCommand(navigationStore, serialPortService);

@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Input;
 using ToolSync.Commands;
 using ToolSync.Data;
-using ToolSync.Helper;
 using ToolSync.Models;
 using ToolSync.Services;
 using ToolSync.Stores;

@@ -80,7 +80,7 @@ public class ViewModelBase : INotifyPropertyChanged
     /// The serial link to the tool. The constructor subscribes to its DataReceived event, so every
     /// chunk the tool sends is appended to ReceivedData.
     /// </summary>
-    protected ISerialPortService tg;
+    protected ISerialPortService _serialPortService;
 
     /// <summary>
     /// Each instance creates its own DatabaseContext, and the repositories built in the constructor
@@ -120,8 +120,8 @@ public class ViewModelBase : INotifyPropertyChanged
     /// </summary>
     public ViewModelBase(ISerialPortService serialPortService)
     {
-        tg = serialPortService;
-        tg.DataReceived += SerialPortService_DataReceived;
+        _serialPortService = serialPortService;
+        _serialPortService.DataReceived += SerialPortService_DataReceived;
         _dbContext = new DatabaseContext();
         _resultRepository = new ResultRepository(_dbContext);
         _workGroupRepository = new WorkGroupRepository(_dbContext);
@@ -139,11 +139,11 @@ public class ViewModelBase : INotifyPropertyChanged
         // Cleared before sending so that the reply is not mixed with earlier text. Anything that
         // arrives after the 100 ms wait stays in the buffer until the next command clears it.
         ReceivedData = string.Empty;
-        if (tg == null || !tg.IsConnected)
+        if (_serialPortService == null || !_serialPortService.IsConnected)
         {
             return;
         }
-        tg.SendData("RS:RESULTCOUNT");
+        _serialPortService.SendData("RS:RESULTCOUNT");
         await Task.Delay(100);
         string result = ReceivedData.Trim('\0');
         // A failed parse leaves resultCount at 0, so ResultCount becomes 0 rather than keeping its
@@ -162,12 +162,12 @@ public class ViewModelBase : INotifyPropertyChanged
     {
         await Task.Delay(100);
         ReceivedData = string.Empty;
-        if (tg == null || !tg.IsConnected)
+        if (_serialPortService == null || !_serialPortService.IsConnected)
         {
             return;
 
         }
-        tg.SendData("RS:FACTORY");
+        _serialPortService.SendData("RS:FACTORY");
         await Task.Delay(100);
         ToolDetails = ReceivedData.Trim();
         ParseToolDetails(ToolDetails);
@@ -618,35 +618,30 @@ public class ViewModelBase : INotifyPropertyChanged
     {
         WrenchPreset wrenchHubPreset = new WrenchPreset();
 
-        // DirectionAndLock is assigned only when LockMode is 0, and in that branch the unlocked
-        // CW, CCW and BOTH values are chosen. Otherwise it keeps the value it has on a new
-        // WrenchPreset.
-        if (preset.LockMode == 0)
-        {
+        // A LockMode of 0 chooses the unlocked CW, CCW and BOTH values, any other the locked ones.
             wrenchHubPreset.DirectionAndLock = (preset.LockMode == 0) ?
          (preset.Direction switch
          {
-             "CW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CW,
-             "CCW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CCW,
-             _ => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.BOTH
+             "CW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CWLockDisabled,
+             "CCW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CCWLockDisabled,
+             _ => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.BOTHLockDisabled
          }) :
          (preset.Direction switch
          {
-             "CW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.LOCKCW,
-             "CCW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.LOCKCCW,
-             _ => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.LOCKBOTH
+             "CW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CWLockEnabled,
+             "CCW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CCWLockEnabled,
+             _ => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.BOTHLockEnabled
          });
-        }
         wrenchHubPreset.ID = preset.PresetNumber;
 
         // Only Torque, Torque then Angle and Angle have their own types. Audit, TAM and any
         // unknown mode map to TORQUE.
         wrenchHubPreset.PresetType = preset.Mode switch
         {
-            "Torque" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetType.TORQUE,
-            "Torque then Angle" => ProtocolValues.PresetType.TORQUETHENANGLE,
-            "Angle" => ProtocolValues.PresetType.ANGLE,
-            _ => ProtocolValues.PresetType.TORQUE,
+            "Torque" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetType.Torque,
+            "Torque then Angle" => ProtocolValues.PresetType.TorqueThenAngle,
+            "Angle" => ProtocolValues.PresetType.Angle,
+            _ => ProtocolValues.PresetType.Torque,
         };
         wrenchHubPreset.Name = preset.Name;
         wrenchHubPreset.MinTorque = preset.MinTorque;
@@ -1062,10 +1057,10 @@ public class ViewModelBase : INotifyPropertyChanged
         // Sends an empty command and waits briefly before clearing, so stray text is discarded
         // before the handshake. SC:HELLO then returns a challenge string, which is stripped of
         // NULs and line breaks.
-        tg.SendData("");
+        _serialPortService.SendData("");
         await Task.Delay(10);
         ReceivedData = string.Empty;
-        tg.SendData("SC:HELLO");
+        _serialPortService.SendData("SC:HELLO");
         await Task.Delay(50);
         var receive = ReceivedData.Trim(new[] { '\0', '\r', '\n' });
         // A fixed prefix and a space are joined to the challenge, and the ASCII bytes of the
@@ -1100,7 +1095,7 @@ public class ViewModelBase : INotifyPropertyChanged
         ReceivedData = string.Empty;
         // The CRC is sent in decimal. For example, 0x1A2B is sent as "SC:UNLOCK:6699". The reply
         // is not checked, and the buffer is cleared after 50 ms.
-        tg.SendData($"SC:UNLOCK:{crc}");
+        _serialPortService.SendData($"SC:UNLOCK:{crc}");
         await Task.Delay(50);
         ReceivedData = string.Empty;
     }
