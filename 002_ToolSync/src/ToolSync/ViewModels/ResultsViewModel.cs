@@ -824,12 +824,13 @@ namespace ToolSync.ViewModels
         private void UpdateResult(Result result)
         {
             // Blocks until the lookup completes; if the row is gone, the comment is silently not
-            // saved.
-            Result selectedResult = _resultRepository.GetResultAsync(result.ID).Result;
+            // saved. The copy comes from its own context, since this one tracks the loaded rows.
+            var repository = new ResultRepository(new DatabaseContext());
+            Result selectedResult = repository.GetResultAsync(result.ID).Result;
             if (selectedResult != null)
             {
                 selectedResult.Comments = result.Comments;
-                _resultRepository.AddOrUpdateResult(selectedResult);
+                repository.Save();
             }
         }
         /// <summary>

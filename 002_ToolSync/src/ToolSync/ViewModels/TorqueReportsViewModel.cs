@@ -2,7 +2,8 @@
  * Shows live tightening results from the wrench as one growing block of text. The constructor
  * subscribes to the live torque report event of the shared WrenchBluetoothConnector instance. Each
  * result that arrives without an error is formatted into labelled lines and appended to
- * TorqueReport, which the view binds to. Results flagged with an error leave the text unchanged.
+ * TorqueReport, which the view binds to, and stored through ReportRepository for the reports
+ * screen. Results flagged with an error leave the text unchanged.
  * The only command returns to the landing screen.
  */
 using System;
@@ -26,6 +27,7 @@ namespace ToolSync.ViewModels
         private readonly NavigationStore _navigationStore;
         private readonly ISerialPortService _serialPortService;
         private readonly NavigateCommand _navigateCommand;
+        private readonly ReportRepository _reportRepository = new(new DatabaseContext());
         private string _torqueReport;
 
         public string TorqueReport
@@ -96,6 +98,7 @@ namespace ToolSync.ViewModels
 
 
             TorqueReport parsedReport = ParseTorqueReport(torqueFasteningDetail);
+            _reportRepository.AddReport(parsedReport);
             return output;
         }
 
