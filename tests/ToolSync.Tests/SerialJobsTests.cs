@@ -105,14 +105,14 @@ public class SerialJobsTests
         var preset = new Preset
         {
             PresetNumber = 3, Name = "BOLT M8", Job = "LINE 2", User = "OP1", Mode = "Torque then Angle", TorqueUnits = "ft⋅lbs",
-            AngleUnits = "Turns", TorqueTolerance = 5, AngleTolerance = 3, SnugTorque = 20, MinTorque = 95, TargetTorque = 100,
+            AngleUnits = "Degrees", TorqueTolerance = 5, AngleTolerance = 3, SnugTorque = 20, MinTorque = 95, TargetTorque = 100,
             MaxTorque = 105, SnugTorqueNm = 27, MinTorqueNm = 128, TargetTorqueNm = 135, MaxTorqueNm = 142, Speed = 80,
             Direction = "CCW", RelaxMode = 1, SafeToStart = 1, NextPreset = 4, MinSnug = 19, MaxSnug = 21, MinSnugNM = 26,
-            MaxSnugNM = 28, Count = 6,
+            MaxSnugNM = 28, Count = 6, MinAngle = 357, TargetAngle = 360, MaxAngle = 363,
         };
         string Fields(Preset p) => string.Join("|", p.PresetNumber, p.Name, p.Job, p.User, p.Mode, p.TorqueUnits, p.AngleUnits,
             p.TorqueTolerance, p.AngleTolerance, p.SnugTorque, p.MinTorque, p.TargetTorque, p.MaxTorque, p.SnugTorqueNm, p.MinTorqueNm,
-            p.TargetTorqueNm, p.MaxTorqueNm, p.Speed, p.Direction, p.LockMode, p.RelaxMode, p.SafeToStart, p.NextPreset,
+            p.TargetTorqueNm, p.MaxTorqueNm, p.MinAngle, p.TargetAngle, p.MaxAngle, p.Speed, p.Direction, p.LockMode, p.RelaxMode, p.SafeToStart, p.NextPreset,
             p.MinSnug, p.MaxSnug, p.MinSnugNM, p.MaxSnugNM, p.Count);
 
         // As the presets screen sends a job over USB: ten 20-character chunks, then read the slot back.
@@ -131,5 +131,9 @@ public class SerialJobsTests
             (wrenchPreset.DirectionAndLock, wrenchPreset.PresetType, wrenchPreset.Unit, wrenchPreset.IsBatched, wrenchPreset.Name));
         preset.LockMode = 2;
         Assert.Equal(PresetDirectionAndLock.CCWLockEnabled, vm.ConvertPresetToWrenchPreset(preset).DirectionAndLock);
+        // kgf⋅m reads back under the label the preset screens match on, and goes to the library as kgf⋅m.
+        preset.TorqueUnits = "kgf⋅m";
+        Assert.Equal("kgf⋅m", vm.ParsePreset($"Preset 3\r\n{vm.ConvertPreset(preset)}\r\nOK\r\n").TorqueUnits);
+        Assert.Equal(Units.KGM, vm.ConvertPresetToWrenchPreset(preset).Unit);
     }
 }

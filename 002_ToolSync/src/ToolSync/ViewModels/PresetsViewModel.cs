@@ -676,6 +676,7 @@ namespace ToolSync.ViewModels
             }
 
             ToolPresets.Clear();
+            ToolPresetCount = 0;
             Preset tempPreset = new Preset();
             // Clears any earlier text so the wait below sees only the reply to this request.
             ReceivedData = string.Empty;
@@ -1171,14 +1172,14 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Counts filled tool slots 0 to 48 in the same way as GetToolWorkGroup, but it blocks the
+        /// Counts filled tool slots 0 to 49 in the same way as GetToolWorkGroup, but it blocks the
         /// thread with Thread.Sleep and keeps no preset data. Only replies longer than 30
         /// characters add to ToolPresetCount.
         /// </summary>
         private void CountToolPresets()
         {
             ReceivedData = string.Empty;
-            for (int i = 0; i < 49; i++)
+            for (int i = 0; i < 50; i++)
             {
                 _serialPortService.SendData($"TR:RPRESET:{i}");
 

@@ -108,14 +108,14 @@ namespace ToolSync.ViewModels
             qrCodeValue.Append("9919");
             var mode = preset.Mode.ToString();
             var units = preset.TorqueUnits.ToString();
-            // Mode digits: Torque 0, Angle Only 1, Torque then Angle 2, Torque and Angle 3; any
+            // Mode digits: Torque 0, Angle 1, Torque then Angle 2, Torque and Angle 3; any
             // other text falls back to 0.
             switch (mode)
             {
                 case "Torque":
                     qrCodeValue.Append('0');
                     break;
-                case "Angle Only":
+                case "Angle":
                     qrCodeValue.Append('1');
                     break;
                 case "Torque and Angle":

@@ -515,7 +515,7 @@ public class ViewModelBase : INotifyPropertyChanged
                 0 => "N⋅m",
                 1 => "ft⋅lbs",
                 2 => "lbf⋅ft",
-                _ => "Kgf-m"
+                _ => "kgf⋅m"
             };
             presetObject.AngleUnits = SafeConvertToByte(preset.Substring(68, 2), 16) == 0 ? "Degrees" : "Turns"; // Angle Units
             presetObject.TorqueTolerance = SafeConvertToByte(preset.Substring(70, 2), 16); // Torque Tolerance
@@ -527,20 +527,19 @@ public class ViewModelBase : INotifyPropertyChanged
             presetObject.MinTorque = SafeBitConverter(preset, 78, 80, 0);  // Minimum Torque
             presetObject.TargetTorque = SafeBitConverter(preset, 82, 84, 0); // Target Torque
             presetObject.MaxTorque = SafeBitConverter(preset, 86, 88, 0); // Max Torque
-            // Each angle joins the bytes at its first and last offset, for example 90 and 96. Any
-            // result outside 1 to 9999 is stored as 0. For example, "5A" at 98 and "00" at 104
-            // give a TargetAngle of 90.
-            presetObject.MinAngle = Math.Max(SafeBitConverter(preset, 90, 96, 0), 0); // Min Angle
+            // Each angle is the four-byte float that ConvertPreset writes, for example 90 to 97. Any
+            // result outside 1 to 9999 is stored as 0.
+            presetObject.MinAngle = Math.Max(SafeBitConverterToSingle(preset, 90, 98, 0), 0); // Min Angle
             if (presetObject.MinAngle > 9999 || presetObject.MinAngle < 1)
             {
                 presetObject.MinAngle = 0;
             }
-            presetObject.TargetAngle = SafeBitConverter(preset, 98, 104, 0); // Target Angle
+            presetObject.TargetAngle = SafeBitConverterToSingle(preset, 98, 106, 0); // Target Angle
             if (presetObject.TargetAngle > 9999 || presetObject.TargetAngle < 1)
             {
                 presetObject.TargetAngle = 0;
             }
-            presetObject.MaxAngle = SafeBitConverter(preset, 106, 112, 0); // Max Angle
+            presetObject.MaxAngle = SafeBitConverterToSingle(preset, 106, 114, 0); // Max Angle
             if (presetObject.MaxAngle > 9999 || presetObject.MaxAngle < 1)
             {
                 presetObject.MaxAngle = 0;
@@ -663,11 +662,11 @@ public class ViewModelBase : INotifyPropertyChanged
         }
 
         // Both "ft⋅lbs" and "lbf⋅ft" map to FTLB. Every other label, including the ft⋅lb text used
-        // by results, maps to KGCM.
+        // by results, maps to KGM.
         wrenchHubPreset.Unit = preset.TorqueUnits == "N⋅m" ? ProtocolValues.Units.NM :
                 preset.TorqueUnits == "ft⋅lbs" ? ProtocolValues.Units.FTLB :
                 preset.TorqueUnits == "lbf⋅ft" ? ProtocolValues.Units.FTLB :
-                ProtocolValues.Units.KGCM;
+                ProtocolValues.Units.KGM;
         return wrenchHubPreset;
     }
 
