@@ -1202,9 +1202,9 @@ namespace Wrench.API.WinUI3.Bluetooth
                             }
                             else // combined torque angle
                             {
-                                // For combined presets, the result is NotOk unless both angle and
-                                // torque are Ok. For example, torque Ok with angle NotOk gives
-                                // NotOk.
+                                // For combined presets, the result is Fail unless both angle and
+                                // torque are Pass. For example, torque Pass with angle Fail gives
+                                // Fail.
                                 torqueFasteningDetail.FinalResultStatus = torqueFasteningDetail.AngleResultStatus != Protocal.ProtocolValues.FasteningStatus.Pass || torqueFasteningDetail.TorqueResultStatus != Protocal.ProtocolValues.FasteningStatus.Pass ? Protocal.ProtocolValues.FasteningStatus.Fail : Protocal.ProtocolValues.FasteningStatus.Pass;
                             }
                         }

@@ -618,7 +618,7 @@ public class ViewModelBase : INotifyPropertyChanged
         WrenchPreset wrenchHubPreset = new WrenchPreset();
 
         // A LockMode of 0 chooses the unlocked CW, CCW and BOTH values, any other the locked ones.
-            wrenchHubPreset.DirectionAndLock = (preset.LockMode == 0) ?
+        wrenchHubPreset.DirectionAndLock = (preset.LockMode == 0) ?
          (preset.Direction switch
          {
              "CW" => Wrench.API.WinUI3.Protocal.ProtocolValues.PresetDirectionAndLock.CWLockDisabled,
