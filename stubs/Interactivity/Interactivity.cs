@@ -1,9 +1,16 @@
 /*
  * Stands in for System.Windows.Interactivity (the Blend SDK behaviours package), which is not
  * served here: Behavior<T> and the Interaction.Behaviors attached collection, so a behaviour
- * declared in XAML is attached to its element and detached when removed.
+ * declared in XAML is attached to its element and detached when removed; and the
+ * Interaction.Triggers attached collection with EventTrigger and InvokeCommandAction, so the
+ * event named on an element runs the bound command. Triggers and actions are Freezables held in
+ * Freezable collections, which gives them the element's DataContext for their bindings.
  */
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Reflection;
+using System.Windows.Input;
+using System.Windows.Markup;
 
 namespace System.Windows.Interactivity
 {
@@ -61,11 +68,108 @@ namespace System.Windows.Interactivity
         }
     }
 
+    public abstract class TriggerAction : Freezable
+    {
+        internal abstract void Invoke(object parameter);
+    }
+
+    /// <summary>Runs its actions, in order, when it fires.</summary>
+    [ContentProperty("Actions")]
+    public abstract class TriggerBase : Freezable
+    {
+        private static readonly DependencyProperty ActionsProperty =
+            DependencyProperty.Register("ShadowActions", typeof(FreezableCollection<TriggerAction>), typeof(TriggerBase));
+
+        protected TriggerBase()
+        {
+            // Held as a property value, so the actions take this trigger as their inheritance context.
+            SetValue(ActionsProperty, new FreezableCollection<TriggerAction>());
+        }
+
+        public FreezableCollection<TriggerAction> Actions => (FreezableCollection<TriggerAction>)GetValue(ActionsProperty);
+
+        internal abstract void Attach(DependencyObject associatedObject);
+
+        protected void InvokeActions(object parameter)
+        {
+            foreach (TriggerAction action in Actions)
+            {
+                action.Invoke(parameter);
+            }
+        }
+    }
+
+    /// <summary>Fires when its element raises the CLR event named by EventName.</summary>
+    public class EventTrigger : TriggerBase
+    {
+        public string EventName { get; set; }
+
+        internal override void Attach(DependencyObject associatedObject)
+        {
+            EventInfo eventInfo = associatedObject.GetType().GetEvent(EventName)
+                ?? throw new ArgumentException($"{associatedObject.GetType().Name} has no event {EventName}.");
+            MethodInfo handler = typeof(EventTrigger).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance);
+            eventInfo.AddEventHandler(associatedObject, Delegate.CreateDelegate(eventInfo.EventHandlerType, this, handler));
+        }
+
+        private void OnEvent(object sender, EventArgs e)
+        {
+            InvokeActions(e);
+        }
+
+        protected override Freezable CreateInstanceCore() => new EventTrigger();
+    }
+
+    /// <summary>Executes Command when it can execute.</summary>
+    public class InvokeCommandAction : TriggerAction
+    {
+        public static readonly DependencyProperty CommandProperty =
+            DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(InvokeCommandAction));
+
+        public ICommand Command
+        {
+            get => (ICommand)GetValue(CommandProperty);
+            set => SetValue(CommandProperty, value);
+        }
+
+        internal override void Invoke(object parameter)
+        {
+            if (Command != null && Command.CanExecute(null))
+            {
+                Command.Execute(null);
+            }
+        }
+
+        protected override Freezable CreateInstanceCore() => new InvokeCommandAction();
+    }
+
     public static class Interaction
     {
         // Registered under another name so XAML goes through GetBehaviors, which creates the collection.
         private static readonly DependencyProperty BehaviorsProperty =
             DependencyProperty.RegisterAttached("ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction));
+
+        private static readonly DependencyProperty TriggersProperty =
+            DependencyProperty.RegisterAttached("ShadowTriggers", typeof(FreezableCollection<TriggerBase>), typeof(Interaction));
+
+        /// <summary>The triggers of one element: each is attached to it when added.</summary>
+        public static FreezableCollection<TriggerBase> GetTriggers(DependencyObject obj)
+        {
+            var triggers = (FreezableCollection<TriggerBase>)obj.GetValue(TriggersProperty);
+            if (triggers == null)
+            {
+                triggers = new FreezableCollection<TriggerBase>();
+                ((INotifyCollectionChanged)triggers).CollectionChanged += (sender, e) =>
+                {
+                    foreach (TriggerBase trigger in e.NewItems ?? Array.Empty<TriggerBase>())
+                    {
+                        trigger.Attach(obj);
+                    }
+                };
+                obj.SetValue(TriggersProperty, triggers);
+            }
+            return triggers;
+        }
 
         public static BehaviorCollection GetBehaviors(DependencyObject obj)
         {

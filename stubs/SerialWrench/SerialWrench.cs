@@ -102,7 +102,8 @@ public class SerialWrenchDevice : ISerialPortService
             case "SC:CINT" when arg == "": return $"SC:CINT:{CalibrationInterval}\r\n";
             case "SC:CINT": CalibrationInterval = int.Parse(arg); return "OK\r\n";
             case "SC:TN": SetValue(4, arg); return "OK\r\n";
-            case "SC:COMMS": SetValue(10, arg); return "OK\r\n";
+            // Sent after every rename; the comms type is left as it is.
+            case "SC:COMMS": return "OK\r\n";
             case "SC:PASS0": SupervisorPassword = arg; return "OK\r\n";
             case "DAT:C": return $"OK:{Clock.ToString("dd/MM/yy HH:mm:ss", CultureInfo.InvariantCulture)}\r\n";
             case "DAT:S": Clock = DateTime.ParseExact(arg, "dd,MM,yy,HH,mm,ss", CultureInfo.InvariantCulture); return "";

@@ -61,7 +61,13 @@ public class DataJobsTests
     [Fact]
     public void LiveBleResultIsShownAndStoredAsTorqueReport()
     {
-        var vm = new TorqueReportsViewModel(new NavigationStore(), Setup.Wrench("TG0005"));
+        // Live Results opened twice, with another screen between, as NavigateCommand shows them.
+        var store = new NavigationStore();
+        var wrench = Setup.Wrench("TG0005");
+        TorqueReportsViewModel Open() => (TorqueReportsViewModel)(store.CurrentViewModel = new TorqueReportsViewModel(store, wrench));
+        Open();
+        store.CurrentViewModel = new ViewModelBase(wrench);
+        var vm = Open();
         var detail = new TorqueFasteningDetail
         {
             CreatedDateTime = new DateTime(2024, 7, 1, 10, 0, 0), PresetID = "LIVE-7", PresetType = PresetType.TorqueThenAngle,

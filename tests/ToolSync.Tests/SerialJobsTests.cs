@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using SerialWrench;
 using ToolSync.Data;
 using ToolSync.Models;
+using ToolSync.Stores;
 using ToolSync.ViewModels;
 using static Wrench.API.WinUI3.Protocal.ProtocolValues;
 
@@ -108,11 +109,12 @@ public class SerialJobsTests
             AngleUnits = "Degrees", TorqueTolerance = 5, AngleTolerance = 3, SnugTorque = 20, MinTorque = 95, TargetTorque = 100,
             MaxTorque = 105, SnugTorqueNm = 27, MinTorqueNm = 128, TargetTorqueNm = 135, MaxTorqueNm = 142, Speed = 80,
             Direction = "CCW", RelaxMode = 1, SafeToStart = 1, NextPreset = 4, MinSnug = 19, MaxSnug = 21, MinSnugNM = 26,
-            MaxSnugNM = 28, Count = 6, MinAngle = 357, TargetAngle = 360, MaxAngle = 363,
+            MaxSnugNM = 28, Count = 6, MinAngle = 357, TargetAngle = 360, MaxAngle = 363, MinAngleDeg = 42, TargetAngleDeg = 45,
+            MaxAngleDeg = 48,
         };
         string Fields(Preset p) => string.Join("|", p.PresetNumber, p.Name, p.Job, p.User, p.Mode, p.TorqueUnits, p.AngleUnits,
             p.TorqueTolerance, p.AngleTolerance, p.SnugTorque, p.MinTorque, p.TargetTorque, p.MaxTorque, p.SnugTorqueNm, p.MinTorqueNm,
-            p.TargetTorqueNm, p.MaxTorqueNm, p.MinAngle, p.TargetAngle, p.MaxAngle, p.Speed, p.Direction, p.LockMode, p.RelaxMode, p.SafeToStart, p.NextPreset,
+            p.TargetTorqueNm, p.MaxTorqueNm, p.MinAngle, p.TargetAngle, p.MaxAngle, p.MinAngleDeg, p.TargetAngleDeg, p.MaxAngleDeg, p.Speed, p.Direction, p.LockMode, p.RelaxMode, p.SafeToStart, p.NextPreset,
             p.MinSnug, p.MaxSnug, p.MinSnugNM, p.MaxSnugNM, p.Count);
 
         // As the presets screen sends a job over USB: ten 20-character chunks, then read the slot back.
@@ -135,5 +137,21 @@ public class SerialJobsTests
         preset.TorqueUnits = "kgf⋅m";
         Assert.Equal("kgf⋅m", vm.ParsePreset($"Preset 3\r\n{vm.ConvertPreset(preset)}\r\nOK\r\n").TorqueUnits);
         Assert.Equal(Units.KGM, vm.ConvertPresetToWrenchPreset(preset).Unit);
+    }
+
+    [Fact]
+    public void UsersScreenShowsEveryUserOnTheTool()
+    {
+        var wrench = Setup.Wrench("TG0006");
+        for (int i = 0; i < 10; i++)
+        {
+            wrench.SendData($"SC:USERS:{i},OP{i},0000{i}");
+        }
+
+        // The screen reads the tool's user list as it opens; the stand-in answers at once.
+        var vm = new UsersViewModel(new NavigationStore(), wrench);
+
+        // The tool ends its lines with CR LF; only LF is the newline the program splits on here.
+        Assert.Equal("Users on Tool: OP0 OP1 OP2 OP3 OP4 OP5 OP6 OP7 OP8 OP9 ", vm.UsersOnTool.Replace("\r", ""));
     }
 }

@@ -766,7 +766,7 @@ namespace ToolSync.ViewModels
             _wrenchBluetoothAdapter!.StartBleScan(StartScanCallback);
         }
         /// <summary>
-        /// Called once for each discovered device. A device already in DeviceList is skipped; a new
+        /// Called for each advertisement. A device whose address is in DeviceList is skipped; a new
         /// one is added on the dispatcher and becomes the selection, so the most recently found
         /// device is preselected. On error it only prefixes "Error: " to the ErrorCheck message.
         /// </summary>
@@ -778,7 +778,7 @@ namespace ToolSync.ViewModels
             }
             else
             {
-                if (bluetoothDetail != null && !DeviceList.Contains(bluetoothDetail))
+                if (bluetoothDetail != null && !DeviceList.Any(d => d.Address == bluetoothDetail.Address))
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {

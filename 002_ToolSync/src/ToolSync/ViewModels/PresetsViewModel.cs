@@ -814,8 +814,8 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Stores a new job with the same name and the same Presets collection as the selected one.
-        /// It adds the job to the list, then reloads the whole list from the repository.
+        /// Stores a new job with the same name as the selected one and its own copy of each of its
+        /// presets. It adds the job to the list, then reloads the whole list from the repository.
         /// </summary>
         private void DuplicateWorkGroup()
         {
@@ -826,7 +826,7 @@ namespace ToolSync.ViewModels
             WorkGroup tempWorkGroup = new WorkGroup
             {
                 Name = SelectedWorkGroup.Name,
-                Presets = SelectedWorkGroup.Presets
+                Presets = new ObservableCollection<Preset>(SelectedWorkGroup.Presets.Select(CopyPreset))
             };
             WorkGroups.Add(tempWorkGroup);
             _workGroupRepository.AddOrUpdateWorkGroup(tempWorkGroup);
@@ -865,9 +865,8 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Copies every listed setting of the selected preset into a new preset at the end of the
-        /// job, under the same 50-preset limit. Fields not listed, such as Id and PresetNumber,
-        /// keep the new object's defaults. The copy is stored and then selected.
+        /// Copies the selected preset with CopyPreset into a new preset at the end of the job, under
+        /// the same 50-preset limit. The copy is stored and then selected.
         /// </summary>
         private void DuplicatePreset()
         {
@@ -880,45 +879,54 @@ namespace ToolSync.ViewModels
                 MessageBox.Show("Cannot add more than 50 presets to a job.");
                 return;
             }
-            Preset tempPreset = new Preset
-            {
-                Name = SelectedPreset.Name,
-                Job = SelectedPreset.Job,
-                User = SelectedPreset.User,
-                Mode = SelectedPreset.Mode,
-                TorqueUnits = SelectedPreset.TorqueUnits,
-                AngleUnits = SelectedPreset.AngleUnits,
-                TorqueTolerance = SelectedPreset.TorqueTolerance,
-                AngleTolerance = SelectedPreset.AngleTolerance,
-                SnugTorque = SelectedPreset.SnugTorque,
-                MinTorque = SelectedPreset.MinTorque,
-                TargetTorque = SelectedPreset.TargetTorque,
-                MaxTorque = SelectedPreset.MaxTorque,
-                MinAngle = SelectedPreset.MinAngle,
-                TargetAngle = SelectedPreset.TargetAngle,
-                MaxAngle = SelectedPreset.MaxAngle,
-                SnugTorqueNm = SelectedPreset.SnugTorqueNm,
-                MinTorqueNm = SelectedPreset.MinTorqueNm,
-                TargetTorqueNm = SelectedPreset.TargetTorqueNm,
-                MaxTorqueNm = SelectedPreset.MaxTorqueNm,
-                MinAngleDeg = SelectedPreset.MinAngleDeg,
-                TargetAngleDeg = SelectedPreset.TargetAngleDeg,
-                MaxAngleDeg = SelectedPreset.MaxAngleDeg,
-                Speed = SelectedPreset.Speed,
-                Count = SelectedPreset.Count,
-                MinSnug = SelectedPreset.MinSnug,
-                MaxSnug = SelectedPreset.MaxSnug,
-                MinSnugNM = SelectedPreset.MinSnugNM,
-                MaxSnugNM = SelectedPreset.MaxSnugNM,
-                Direction = SelectedPreset.Direction,
-                LockMode = SelectedPreset.LockMode,
-                RelaxMode = SelectedPreset.RelaxMode,
-                SafeToStart = SelectedPreset.SafeToStart
-            };
+            Preset tempPreset = CopyPreset(SelectedPreset);
             SelectedWorkGroup.Presets.Add(tempPreset);
             _workGroupRepository.AddOrUpdateWorkGroup(SelectedWorkGroup);
             SelectedPresets = new ObservableCollection<Preset>(SelectedWorkGroup.Presets);
             SelectedPreset = _workGroupRepository.GetPresetById(tempPreset.Id);
+        }
+
+        /// <summary>
+        /// A new preset holding every listed setting of the given one. Fields not listed, such as
+        /// Id and PresetNumber, keep the new object's defaults.
+        /// </summary>
+        private static Preset CopyPreset(Preset preset)
+        {
+            return new Preset
+            {
+                Name = preset.Name,
+                Job = preset.Job,
+                User = preset.User,
+                Mode = preset.Mode,
+                TorqueUnits = preset.TorqueUnits,
+                AngleUnits = preset.AngleUnits,
+                TorqueTolerance = preset.TorqueTolerance,
+                AngleTolerance = preset.AngleTolerance,
+                SnugTorque = preset.SnugTorque,
+                MinTorque = preset.MinTorque,
+                TargetTorque = preset.TargetTorque,
+                MaxTorque = preset.MaxTorque,
+                MinAngle = preset.MinAngle,
+                TargetAngle = preset.TargetAngle,
+                MaxAngle = preset.MaxAngle,
+                SnugTorqueNm = preset.SnugTorqueNm,
+                MinTorqueNm = preset.MinTorqueNm,
+                TargetTorqueNm = preset.TargetTorqueNm,
+                MaxTorqueNm = preset.MaxTorqueNm,
+                MinAngleDeg = preset.MinAngleDeg,
+                TargetAngleDeg = preset.TargetAngleDeg,
+                MaxAngleDeg = preset.MaxAngleDeg,
+                Speed = preset.Speed,
+                Count = preset.Count,
+                MinSnug = preset.MinSnug,
+                MaxSnug = preset.MaxSnug,
+                MinSnugNM = preset.MinSnugNM,
+                MaxSnugNM = preset.MaxSnugNM,
+                Direction = preset.Direction,
+                LockMode = preset.LockMode,
+                RelaxMode = preset.RelaxMode,
+                SafeToStart = preset.SafeToStart
+            };
         }
 
         /// <summary>

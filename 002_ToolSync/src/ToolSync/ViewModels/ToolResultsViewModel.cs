@@ -345,9 +345,11 @@ namespace ToolSync.ViewModels
                 return;
             }
 
-            // Only the result is fetched here. The previous chart is hidden and is rebuilt only
-            // when LoadGraph runs for the new selection.
+            // Only the result is fetched here. The previous chart and the Save Result button are
+            // hidden until LoadGraph runs for the new selection, so the result is never saved
+            // with another result's curve.
             GraphVisibility = Visibility.Hidden;
+            ButtonVisibility = Visibility.Hidden;
             EnableButtons = false;
             await LoadResult();
             EnableButtons = true;
@@ -378,9 +380,9 @@ namespace ToolSync.ViewModels
                 resultModel.Preset = null;
                 _resultRepository.AddOrUpdateResult(resultModel);
 
-                // ResultGraphs is assigned only in LoadGraph, so this saves the last plotted
-                // curve. Each sample is linked to the result through serial number, title,
-                // ResultId and the Result reference.
+                // ResultGraphs is assigned only in LoadGraph, so this saves the curve plotted
+                // since the result was loaded. Each sample is linked to the result through serial
+                // number, title, ResultId and the Result reference.
                 foreach (var resultGraph in ResultGraphs!)
                 {
                     resultGraph!.SerialNumber = SerialNumber;
@@ -680,8 +682,8 @@ namespace ToolSync.ViewModels
                     }
                 };
 
-                // The buttons become visible only once a curve has been plotted, and they stay
-                // visible for later selections.
+                // The buttons become visible only once a curve has been plotted, until another
+                // result is loaded.
                 ButtonVisibility = Visibility.Visible;
         }
         private async Task SaveAllResults()

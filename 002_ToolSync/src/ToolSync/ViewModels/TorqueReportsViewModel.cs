@@ -1,9 +1,9 @@
 /*
- * Shows live tightening results from the wrench as one growing block of text. The constructor
- * subscribes to the live torque report event of the shared WrenchBluetoothConnector instance. Each
- * result that arrives without an error is formatted into labelled lines and appended to
- * TorqueReport, which the view binds to, and stored through ReportRepository for the reports
- * screen. Results flagged with an error leave the text unchanged.
+ * Shows live tightening results from the wrench as one growing block of text. While the screen is
+ * shown it is subscribed to the live torque report event of the shared WrenchBluetoothConnector
+ * instance. Each result that arrives without an error is formatted into labelled lines and
+ * appended to TorqueReport, which the view binds to, and stored through ReportRepository for the
+ * reports screen. Results flagged with an error leave the text unchanged.
  * The only command returns to the landing screen.
  */
 using System;
@@ -51,14 +51,25 @@ namespace ToolSync.ViewModels
             _navigateCommand = new NavigateCommand(navigationStore, serialPortService);
 
 
-            // The connector is a single shared instance, so every TorqueReportsViewModel
-            // constructed adds its own handler to the same event.
+            // The connector is a single shared instance, so the handler is removed again once
+            // another screen is shown; each result is then stored once, however often the screen
+            // was opened.
             WrenchBluetoothConnector.Instance.LiveTorqueReportEventHandler += Instance_LiveTorqueReportEventHandler;
+            _navigationStore.CurrentViewModelChanged += NavigationStore_CurrentViewModelChanged;
 
             // Starts as an empty string so the first report is appended to "" rather than to null.
             TorqueReport = "";
 
             NavigateToLandingCommand = new RelayCommand(() => _navigateCommand.Execute("Landing"));
+        }
+
+        private void NavigationStore_CurrentViewModelChanged()
+        {
+            if (_navigationStore.CurrentViewModel != this)
+            {
+                WrenchBluetoothConnector.Instance.LiveTorqueReportEventHandler -= Instance_LiveTorqueReportEventHandler;
+                _navigationStore.CurrentViewModelChanged -= NavigationStore_CurrentViewModelChanged;
+            }
         }
 
         private void Instance_LiveTorqueReportEventHandler(TorqueFasteningDetail torqueFasteningDetail, ErrorCheck errorCheck)

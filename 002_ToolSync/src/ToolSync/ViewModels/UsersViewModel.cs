@@ -225,9 +225,9 @@ namespace ToolSync.ViewModels
             }
 
             UsersOnTool = "Users on Tool: ";
-            // Nine entry lines after the count line are read whatever the count says, so the reply
-            // must contain them.
-            for (int i = 0; i < 9; i++)
+            // Ten entry lines after the count line, one per user the tool holds, are read whatever
+            // the count says, so the reply must contain them.
+            for (int i = 0; i < 10; i++)
             {
                 // The second space-separated token of a line is taken as the quoted name. For
                 // example, "0 'OP1'" gives "'OP1'", which becomes "OP1".

@@ -965,11 +965,10 @@ public class ViewModelBase : INotifyPropertyChanged
     /// </summary>
     public string ConvertAndSendFloat(float value)
     {
-        // Convert to uint32
-        uint conversion = (uint)value;
-        // The cast to uint truncates the float to a whole number, and a negative value gives an
-        // undefined large number. The four bytes are then reversed into little-endian order. For
-        // example, 90.7 becomes 90, which is "0000005A" and is returned as "5A000000".
+        // The float's four bytes, as a uint32
+        uint conversion = BitConverter.SingleToUInt32Bits(value);
+        // The four bytes are then reversed into little-endian order, the order ParsePreset reads
+        // them in. For example, 45 is "42340000" and is returned as "00003442".
         string hex = conversion.ToString("X8");
         string[] hexArray = new string[4];
         hexArray[0] = hex.Substring(0, 2);
