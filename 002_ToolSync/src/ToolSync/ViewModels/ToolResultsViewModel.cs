@@ -52,6 +52,10 @@ namespace ToolSync.ViewModels
         private int _savedResultsCount;
         private string _resultTorqueUnits;
         private ObservableCollection<Result> _resultData;
+        /// <summary>
+        /// The tool's 0-based index of the result in ResultData, set by LoadResult.
+        /// </summary>
+        private int _loadedResultIndex = -1;
         private ObservableCollection<ResultGraph> _resultGraphData;
         /// <summary>
         /// Samples of the most recently loaded graph. LoadGraph converts their torque in place, and
@@ -429,6 +433,7 @@ namespace ToolSync.ViewModels
             // A new single-item collection replaces the old one; SaveResult reads it back as
             // ResultData[0].
             ResultData = new ObservableCollection<Result>(Results);
+            _loadedResultIndex = resultNumber;
         }
 
         private async Task LoadGraph()
@@ -682,9 +687,9 @@ namespace ToolSync.ViewModels
                     }
                 };
 
-                // The buttons become visible only once a curve has been plotted, until another
-                // result is loaded.
-                ButtonVisibility = Visibility.Visible;
+                // The buttons become visible only once the loaded result's own curve has been
+                // plotted, until another result is loaded.
+                ButtonVisibility = resultNumber == _loadedResultIndex ? Visibility.Visible : Visibility.Hidden;
         }
         private async Task SaveAllResults()
         {
