@@ -70,7 +70,7 @@ namespace System.Windows.Interactivity
 
     public abstract class TriggerAction : Freezable
     {
-        internal abstract void Invoke(object parameter);
+        internal abstract void Invoke();
     }
 
     /// <summary>Runs its actions, in order, when it fires.</summary>
@@ -90,11 +90,11 @@ namespace System.Windows.Interactivity
 
         internal abstract void Attach(DependencyObject associatedObject);
 
-        protected void InvokeActions(object parameter)
+        protected void InvokeActions()
         {
             foreach (TriggerAction action in Actions)
             {
-                action.Invoke(parameter);
+                action.Invoke();
             }
         }
     }
@@ -106,15 +106,14 @@ namespace System.Windows.Interactivity
 
         internal override void Attach(DependencyObject associatedObject)
         {
-            EventInfo eventInfo = associatedObject.GetType().GetEvent(EventName)
-                ?? throw new ArgumentException($"{associatedObject.GetType().Name} has no event {EventName}.");
+            EventInfo eventInfo = associatedObject.GetType().GetEvent(EventName);
             MethodInfo handler = typeof(EventTrigger).GetMethod(nameof(OnEvent), BindingFlags.NonPublic | BindingFlags.Instance);
             eventInfo.AddEventHandler(associatedObject, Delegate.CreateDelegate(eventInfo.EventHandlerType, this, handler));
         }
 
         private void OnEvent(object sender, EventArgs e)
         {
-            InvokeActions(e);
+            InvokeActions();
         }
 
         protected override Freezable CreateInstanceCore() => new EventTrigger();
@@ -132,7 +131,7 @@ namespace System.Windows.Interactivity
             set => SetValue(CommandProperty, value);
         }
 
-        internal override void Invoke(object parameter)
+        internal override void Invoke()
         {
             if (Command != null && Command.CanExecute(null))
             {
