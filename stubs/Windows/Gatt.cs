@@ -101,6 +101,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public IAsyncOperation<GattCommunicationStatus> WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue clientCharacteristicConfigurationDescriptorValue)
         {
+            if (clientCharacteristicConfigurationDescriptorValue == GattClientCharacteristicConfigurationDescriptorValue.Indicate && Wrench.RefusesIndications)
+                throw new InvalidOperationException("The attribute cannot be written.");
             configuration = clientCharacteristicConfigurationDescriptorValue;
             if (configuration == GattClientCharacteristicConfigurationDescriptorValue.Indicate)
                 Wrench.Subscribed(Uuid);

@@ -1,7 +1,8 @@
 /*
  * Stands in for Windows.Devices.Radios and Windows.Devices.WiFi as the wrench library uses them: the
  * machine's one Bluetooth radio, which starts switched off and is switched by SetStateAsync, and the
- * radio access request, which this stand-in always grants since it has no user to ask.
+ * radio access request, which this stand-in always grants since it has no user to ask. The Wi-Fi
+ * access request answers what its caller set, Allowed unless a test says otherwise.
  */
 using Windows.Foundation;
 
@@ -23,6 +24,8 @@ namespace Windows.Devices.Radios
 
         internal static bool IsBluetoothOn => bluetooth.State == RadioState.On;
 
+        public static IAsyncOperation<RadioAccessStatus> RequestAccessAsync() => AsyncOperation<RadioAccessStatus>.FromResult(RadioAccessStatus.Allowed);
+
         public static IAsyncOperation<IReadOnlyList<Radio>> GetRadiosAsync() => AsyncOperation<IReadOnlyList<Radio>>.FromResult(new[] { bluetooth });
 
         public IAsyncOperation<RadioAccessStatus> SetStateAsync(RadioState value)
@@ -39,6 +42,10 @@ namespace Windows.Devices.WiFi
 
     public sealed class WiFiAdapter
     {
-        public static IAsyncOperation<WiFiAccessStatus> RequestAccessAsync() => AsyncOperation<WiFiAccessStatus>.FromResult(WiFiAccessStatus.Allowed);
+        /// <summary>What the Wi-Fi access request answers; a test sets it to stand for a machine
+        /// without Wi-Fi or with Wi-Fi access denied.</summary>
+        public static WiFiAccessStatus AccessStatus { get; set; } = WiFiAccessStatus.Allowed;
+
+        public static IAsyncOperation<WiFiAccessStatus> RequestAccessAsync() => AsyncOperation<WiFiAccessStatus>.FromResult(AccessStatus);
     }
 }

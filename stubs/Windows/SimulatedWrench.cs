@@ -72,6 +72,8 @@ namespace BleSimulator
         /// <summary>Firmware image that the last activated update installed.</summary>
         public byte[] InstalledImage { get; private set; }
         public bool IsConnected { get { lock (links) return links.Count > 0; } }
+        /// <summary>When set, a request to enable indications fails, as on a wrench that refuses the descriptor write.</summary>
+        public bool RefusesIndications { get; set; }
 
         /// <summary>Sends a result on the live characteristic as the 20-byte record or the 19-character
         /// form; its angle data becomes the "33" value the client reads after the character form.</summary>

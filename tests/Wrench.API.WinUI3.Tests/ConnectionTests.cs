@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Windows.Devices.Radios;
+using Windows.Devices.WiFi;
 
 namespace Wrench.API.WinUI3.Tests
 {
@@ -13,7 +14,10 @@ namespace Wrench.API.WinUI3.Tests
         {
             await (await Radio.GetRadiosAsync()).Single().SetStateAsync(RadioState.Off);
             await Is(false, adapter.IsBluetoothEnabled);
-            await Is(true, adapter.EnableBluetooth);
+            // A machine without Wi-Fi: only radio access counts.
+            WiFiAdapter.AccessStatus = WiFiAccessStatus.DeniedBySystem;
+            try { await Is(true, adapter.EnableBluetooth); }
+            finally { WiFiAdapter.AccessStatus = WiFiAccessStatus.Allowed; }
             await Is(true, adapter.IsBluetoothEnabled);
 
             var advertising = new SimulatedWrench(0x112233445566, "SCAN-ME");
@@ -62,12 +66,45 @@ namespace Wrench.API.WinUI3.Tests
             }
             await Is("55", Connector.GetBatteryStatus);
 
+            // A write still waiting for its status read when the link goes reports the loss and
+            // frees the command gate.
             var dropped = NextConnectionChange(second);
+            var lostWrite = Write(done => new WrenchSettingsWriteManager().WriteDateTime(done, DateTime.Now));
             await Ok(new WrenchSettingsWriteManager().WriteDisconnectConnection);
+            Assert.True((await lostWrite).HasError);
             Assert.False((await dropped).Connected);
             Assert.False(second.IsConnected);
             (list, _) = await Call<List<BluetoothDetail>>(Connector.GetAllConnectedWrenches);
             Assert.Equal(fx.Main.Address, list.Single().AddressInUlong);
+
+            // With no active wrench left, a live result from the other one still arrives.
+            var live = new TaskCompletionSource<(TorqueFasteningDetail Detail, ErrorCheck Error)>();
+            WrenchBluetoothConnector.LiveTorqueReportDelegate handler = (detail, liveError) => live.TrySetResult((detail, liveError));
+            Connector.LiveTorqueReportEventHandler += handler;
+            try
+            {
+                fx.Main.SendLiveResult(new SimulatedResult { Time = new DateTime(2024, 6, 15, 10, 30, 45), PeakTorque = 20, TargetTorque = 20, TorquePass = true, Unit = 2 }, false);
+                var (detail, liveError) = await live.Task.WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.False(liveError.HasError, liveError.Error);
+                Assert.Equal((Hex(fx.Main.Address), false), (detail.ActiveBluetoothDetail.Address, detail.ActiveBluetoothDetail.IsActive));
+            }
+            finally { Connector.LiveTorqueReportEventHandler -= handler; }
+            Assert.False((await Call<BluetoothDetail>(done => Connector.SetActiveWrench(Detail(fx.Main), done))).Error.HasError);
+            await Is("SERIAL-A", identity.ReadWrenchSerialNumber);
+        }
+
+        [Fact]
+        public async Task AWrenchWhoseSetupFailsLeavesTheActiveOneAnswering()
+        {
+            await fx.UseMain(("30", "SERIAL-A"));
+            var failing = NewWrench(0x0C0D0E0F1011, "WRENCH-C");
+            failing.RefusesIndications = true;
+
+            var (connected, error) = await Connect(failing);
+            Assert.False(connected);
+            Assert.True(error.HasError);
+            await Is("80", Connector.GetBatteryStatus);
+            await Is("SERIAL-A", new WrenchIdentificationManager().ReadWrenchSerialNumber);
         }
     }
 }

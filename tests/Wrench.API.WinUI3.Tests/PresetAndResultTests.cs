@@ -1,3 +1,4 @@
+using System.Globalization;
 
 namespace Wrench.API.WinUI3.Tests
 {
@@ -33,7 +34,17 @@ namespace Wrench.API.WinUI3.Tests
             foreach (var refused in new[] { new WrenchPreset { ID = 6, Name = "TOO HIGH", MinTorque = 20, MaxTorque = 280, TargetTorque = 25, Unit = Units.NM },
                 new WrenchPreset { ID = 6, Name = "INOZ", MinTorque = 20, MaxTorque = 30, TargetTorque = 25, Unit = Units.INOZ } })
                 Assert.True((await Write(done => presets.WritePreset(done, refused))).HasError);
+            // N⋅m allows one decimal, also where the decimal mark is a comma.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            try { Assert.True((await Write(done => presets.WritePreset(done, new WrenchPreset { ID = 6, Name = "FINE", MinTorque = 20.25, MaxTorque = 30, TargetTorque = 25, Unit = Units.NM }))).HasError); }
+            finally { CultureInfo.CurrentCulture = culture; }
             Assert.False(fx.Main.Presets.ContainsKey(6));
+            // The name goes to the tool as it was checked: upper-cased and trimmed.
+            await Ok(done => presets.WritePreset(done, new WrenchPreset { ID = 7, Name = "m6 nut  ", MinTorque = 20, MaxTorque = 30, TargetTorque = 25, Unit = Units.NM }));
+            Assert.Equal("M6 NUT", fx.Main.Presets[7]["18"]);
 
             await Ok(done => presets.DeletePreset(done, 5));
             Assert.True((await Call<WrenchPreset>(done => presets.ReadPreset(done, 5))).Error.HasError);
@@ -48,6 +59,10 @@ namespace Wrench.API.WinUI3.Tests
             await fx.UseMain();
             fx.Main.StoredResults.Enqueue(First);
             fx.Main.StoredResults.Enqueue(Second);
+            // A refused subscription is reported and frees the transfer for the next try.
+            fx.Main.RefusesIndications = true;
+            try { Assert.True((await Call<TorqueFasteningDetail>(Connector.FetchOfflineTorqueReport)).Error.HasError); }
+            finally { fx.Main.RefusesIndications = false; }
             var records = new List<TorqueFasteningDetail>();
             var last = new TaskCompletionSource();
             Connector.FetchOfflineTorqueReport((record, error) =>

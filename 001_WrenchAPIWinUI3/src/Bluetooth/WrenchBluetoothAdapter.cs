@@ -13,7 +13,6 @@ using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Radios;
-using Windows.Devices.WiFi;
 using Windows.Storage.Streams;
 using Wrench.API.WinUI3.Helper;
 using Wrench.API.WinUI3.Models;
@@ -67,11 +66,11 @@ namespace Wrench.API.WinUI3.Bluetooth
             {
                 throw new ArgumentNullException(nameof(callback));
             }
-            //Request radio access first.
-            var accessStatus = await WiFiAdapter.RequestAccessAsync();
             try
             {
-                if (accessStatus == Windows.Devices.WiFi.WiFiAccessStatus.Allowed)
+                //Request radio access first.
+                var accessStatus = await Radio.RequestAccessAsync();
+                if (accessStatus == RadioAccessStatus.Allowed)
                 {
                     var allRadios = await Radio.GetRadiosAsync();
                     // If there is no Bluetooth radio, this is null and the next line throws. The
@@ -87,7 +86,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     callback.Invoke(false, new ErrorCheck
                     {
                         HasError = true,
-                        Error = "Bluetooth permission required. " + Enum.GetName(typeof(Windows.Devices.WiFi.WiFiAccessStatus), accessStatus)
+                        Error = "Bluetooth permission required. " + Enum.GetName(typeof(RadioAccessStatus), accessStatus)
                     });
                 }
             }

@@ -79,7 +79,7 @@ namespace Wrench.API.WinUI3.Bluetooth
         /// <summary>
         /// The characteristic fields describe the active tool only. SetActiveWrench overwrites them
         /// from a stored snapshot, and PerformPostConnectionTasks overwrites them for a newly
-        /// connected tool.
+        /// connected tool, putting the active tool's back if that setup fails.
         /// </summary>
         private Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic writeCharacteristic;
         private Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic readCharacteristic;
@@ -89,9 +89,9 @@ namespace Wrench.API.WinUI3.Bluetooth
         internal Windows.Devices.Bluetooth.BluetoothLEDevice bluetoothLEDevice;
 
         /// <summary>
-        /// Each connection attempt overwrites this with the connecting tool's services, and
-        /// SetActiveWrench restores it from a snapshot. Battery, offline report and firmware
-        /// lookups search this result for their service.
+        /// Each connection attempt overwrites this with the connecting tool's services, a failed
+        /// attempt puts the active tool's back, and SetActiveWrench restores it from a snapshot.
+        /// Battery, offline report and firmware lookups search this result for their service.
         /// </summary>
         private Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceServicesResult gattDeviceServicesResult;
 
@@ -149,7 +149,7 @@ namespace Wrench.API.WinUI3.Bluetooth
             // any other address are rejected without being queued.
             if (WrenchFirmwareUpdateManager.Instance.IsFirmwareUpdating && bluetoothDetailModel.Address != WrenchFirmwareUpdateManager.Instance.selectedBLEDevice.Address)
             {
-                InvokeConnectionChangedEvent(false, bluetoothDetailModel.Name, new ErrorCheck { HasError = true, Error = "Firmware Update is in progress. Tool cannot be connected" });
+                InvokeConnectionChangedEvent(false, bluetoothDetailModel.Address, new ErrorCheck { HasError = true, Error = "Firmware Update is in progress. Tool cannot be connected" });
                 return;
             }
 
@@ -332,6 +332,10 @@ namespace Wrench.API.WinUI3.Bluetooth
 
                     try
                     {
+                        // An entry that cannot be read is reported on its own, with no list,
+                        // before the full list comes; the attempt runs once, on that list.
+                        if (connectedDeviceList == null)
+                            return;
                         // Duplicate requests are matched on the numeric address. An already
                         // connected tool counts as success and is not connected again.
                         if (connectedDeviceList.Where(o => o.AddressInUlong == bluetoothDetailModel.AddressInUlong).Count() > 0)
@@ -462,6 +466,9 @@ namespace Wrench.API.WinUI3.Bluetooth
                         }
                         else
                         {
+                            // The attempt stored this tool's services in the shared field; the
+                            // active tool's own come back from its snapshot.
+                            gattDeviceServicesResult = bleConnectionDetailCollection.LastOrDefault(o => o.bluetoothLEDevice == bluetoothLEDevice)?.gattDeviceServicesResult;
                             if (!isServiceWorking)
                             {
                                 WrenchLogger.Instance.Log($"{bluetoothDetailModel.Name} -- Connection Requested", "Fetching Gatt services Failure.");
@@ -487,6 +494,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     catch (Exception ex)
                     {
                         WrenchLogger.Instance.Log($"{bluetoothDetailModel.Name} -- Connection Requested", $"Failed {ex.Message}");
+                        gattDeviceServicesResult = bleConnectionDetailCollection.LastOrDefault(o => o.bluetoothLEDevice == bluetoothLEDevice)?.gattDeviceServicesResult;
                         EndProcessQueue();
                         InvokeConnectionChangedEvent(false, bluetoothDetailModel.Address, new ErrorCheck { HasError = true, Error = ex.Message });
                     }
@@ -535,9 +543,9 @@ namespace Wrench.API.WinUI3.Bluetooth
                         {
                             OfflineTorqueReportSemaphore.Instance.Release();
                         }
-                        // Matching uses the hex address text, so entries for other tools stay in
-                        // place.
-                        bleConnectionDetailCollection = bleConnectionDetailCollection.Where(o => o.bluetoothLEDevice.BluetoothAddress.UlongtoHex() != macAddress).ToList();
+                        // Matching uses the device object itself, whose properties can no longer be
+                        // read after Dispose, so entries for other tools stay in place.
+                        bleConnectionDetailCollection = bleConnectionDetailCollection.Where(o => o.bluetoothLEDevice != sender).ToList();
                         InvokeConnectionChangedEvent(false, macAddress, new ErrorCheck { HasError = false });
                         break;
                     case Windows.Devices.Bluetooth.BluetoothConnectionStatus.Connected:
@@ -696,6 +704,14 @@ namespace Wrench.API.WinUI3.Bluetooth
             {
                 WrenchLogger.Instance.Log($"{deviceName} -- After Connection Process - Failed", $"Gatt services failed");
                 WrenchLogger.Instance.Log($"{deviceName} -- After Connection Process - Failed", $"{gattDeviceServicesResult?.Status.ToString() ?? "Error"} - {ex.Message}");
+                // The failed tool's services, characteristics and firmware went into the shared
+                // fields above; the active tool's own come back from its snapshot.
+                var activeBle = bleConnectionDetailCollection.LastOrDefault(o => o.bluetoothLEDevice == bluetoothLEDevice);
+                readCharacteristic = activeBle?.readCharacteristic;
+                writeCharacteristic = activeBle?.writeCharacteristic;
+                binaryTorqueReportCharacteristic = activeBle?.binaryTorqueReportCharacteristic;
+                gattDeviceServicesResult = activeBle?.gattDeviceServicesResult;
+                FirmwareVersion = activeBle?.FirmwareVersion;
                 EndProcessQueue();
                 subscribeUnSubscribeCallback.Invoke(new ErrorCheck { HasError = true, Error = ex.Message });
             }
@@ -1009,8 +1025,8 @@ namespace Wrench.API.WinUI3.Bluetooth
         /// Starts a transfer of stored results from the active tool. It holds
         /// MultipleCommandSemaphore while reading the queued count and subscribing. The offline
         /// report lock, taken through WaitAsyncOrCallback, stays held until the last record
-        /// arrives, a short packet ends the transfer, or the tool disconnects. Each record reaches
-        /// the callback separately.
+        /// arrives, a short packet ends the transfer, the tool disconnects, or the subscription
+        /// fails. Each record reaches the callback separately.
         /// </summary>
         public async void FetchOfflineTorqueReport(Action<TorqueFasteningDetail, ErrorCheck> offlineTorqueReportCallback)
         {
@@ -1044,6 +1060,16 @@ namespace Wrench.API.WinUI3.Bluetooth
                     {
                         await SubscribeUnSubscribeOfflineTorqueReport(true, (subscribeError) =>
                         {
+                            // No record can come without the subscription, so its failure
+                            // detaches the record handler, frees the offline report lock and goes
+                            // to the caller.
+                            if (subscribeError.HasError)
+                            {
+                                if (offlineTorqueReportCharacteristic != null)
+                                    offlineTorqueReportCharacteristic.ValueChanged -= OfflineTorqueReportCharacteristic_ValueChanged;
+                                OfflineTorqueReportSemaphore.Instance.Release();
+                                offlineTorqueReportCallback(null, subscribeError);
+                            }
                             MultipleCommandSemaphore.Instance.Release();
                         }, offlineTorqueReportCallback);
                     });
@@ -1132,7 +1158,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     Address = mcAdress,
                     AddressInUlong = bluetoothLEDevice.BluetoothAddress,
                     IsInRange = true,
-                    IsActive = this.bluetoothLEDevice.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
+                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
                 };
                 TorqueFasteningDetail torqueFasteningDetail = Utility.ParseOfflineTorque(input);
                 torqueFasteningDetail.ActiveBluetoothDetail = bluetoothDetail;
@@ -1229,7 +1255,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     Address = mcAdress,
                     AddressInUlong = bluetoothLEDevice.BluetoothAddress,
                     IsInRange = true,
-                    IsActive = this.bluetoothLEDevice.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
+                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
                 };
                 torqueFasteningDetail.ActiveBluetoothDetail = bluetoothDetail;
                 WrenchLogger.Instance.Log($"{sender.Service.Device.Name} -- BleStack LiveTorqueReport Received", $"Completed " + System.Text.Json.JsonSerializer.Serialize(torqueFasteningDetail));
@@ -1246,8 +1272,8 @@ namespace Wrench.API.WinUI3.Bluetooth
         /// <summary>
         /// Routes every command reply to the stored callback and releases SingleCommandSemaphore so
         /// the next command can run. A reply starting with "9843" is neither released nor
-        /// delivered, so the command stays pending until another reply or a timeout. A decode
-        /// failure releases the semaphore and reports the error.
+        /// delivered, so the command stays pending until another reply or a timeout. A decode or
+        /// parse failure releases the semaphore and reports the error.
         /// </summary>
         private void ReadCharacteristic_ValueChanged(Windows.Devices.Bluetooth.GenericAttributeProfile.GattCharacteristic sender, Windows.Devices.Bluetooth.GenericAttributeProfile.GattValueChangedEventArgs args)
         {
@@ -1346,6 +1372,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                 {
                     WrenchLogger.Instance.Log($"{sender.Service.Device.Name} -- BleStack Command Response", $" Crash - {ex.Message}");
                 }
+                SingleCommandSemaphore.Instance.Release();
                 readCharacteristicCallback?.Invoke("", new ErrorCheck { Error = ex.Message, HasError = true });
             }
         }
@@ -1442,7 +1469,9 @@ namespace Wrench.API.WinUI3.Bluetooth
             catch (Exception ex)
             {
                 WrenchLogger.Instance.Log($"{ActiveDeviceNameLoggingOnly} -- Command Write", $"Failed {ex.Message}");
-                SingleCommandSemaphore.Instance.Release();
+                // Command "25" is written without taking the semaphore, so it has none to free.
+                if (command != "25")
+                    SingleCommandSemaphore.Instance.Release();
                 // The check is repeated after a failure so a dropped link or old firmware is
                 // reported instead of the raw exception. Convert.ToInt32 throws inside this catch
                 // if command is not numeric.
@@ -1498,6 +1527,10 @@ namespace Wrench.API.WinUI3.Bluetooth
             var checkValidState = CheckValidCommunication(!whiteListCommand.Contains(Convert.ToInt32(command)));
             if (checkValidState.HasError)
             {
+                // The status read "40" runs under the semaphore WriteWithDelay took for the whole
+                // command, which ends here.
+                if (command == "40")
+                    SingleCommandSemaphore.Instance.Release();
                 readCallback("", checkValidState);
                 return;
             }

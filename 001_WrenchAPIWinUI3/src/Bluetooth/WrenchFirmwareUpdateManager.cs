@@ -1,8 +1,8 @@
 /*
  * Runs a firmware update on the one connected wrench as a chain of asynchronous steps joined by
  * instance fields. StartFirmwareInstallation checks the connection, finds the active tool, matches
- * the file name prefix to the tool's category, then requests the bootloader and starts a 30 second
- * timeout. The disconnect that follows makes the connection handler, registered in the private
+ * the file name prefix to the tool's category, then starts a 30 second timeout and requests the
+ * bootloader. The disconnect that follows makes the connection handler, registered in the private
  * constructor, reconnect and, after a pause, begin the bootloader handshake. Each handshake
  * callback sends the next request. Firmware then goes out in windows of packets, is validated by
  * CRC and activated, and the final disconnect reports Pass.
@@ -73,8 +73,8 @@ namespace Wrench.API.WinUI3.Bluetooth
         private Action<int, string, ErrorCheck> progressCallback;
         private Action<FirmwareUpdateStatus, ErrorCheck> completionCallback;
         /// <summary>
-        /// Started after the bootloader request. If the tool has not disconnected within 30 seconds
-        /// it reports Fail, and WrenchDisconnectAfterBootloader stops it.
+        /// Started just before the bootloader request. If the tool has not disconnected within 30
+        /// seconds it reports Fail, and WrenchDisconnectAfterBootloader stops it.
         /// </summary>
         private System.Timers.Timer OperationTimer;
 
@@ -204,12 +204,18 @@ namespace Wrench.API.WinUI3.Bluetooth
 
                 tcs1 = new TaskCompletionSource<bool>();
                 isBootloaderInitiated = true;
+                // The timeout runs from before the request, so the drop it causes always finds
+                // this run's timer to stop.
+                OperationTimer = new System.Timers.Timer(30 * 1000);
+                OperationTimer.Elapsed += OperationTimer_Elapsed;
+                OperationTimer.Start();
                 BLEProtocolObject.SetBootLoader((a1, b1) =>
                 {
                     // A true flag means SetBootLoader failed, with the error text in a1. Clearing
                     // IsFirmwareUpdating makes the handler ignore later connection changes.
                     if (b1)
                     {
+                        OperationTimer.Stop();
                         this.completionCallback(FirmwareUpdateStatus.Fail, new ErrorCheck() { Error = a1, HasError = true });
                         this.IsFirmwareUpdating = false;
                         tcs1.TrySetResult(false);
@@ -223,10 +229,6 @@ namespace Wrench.API.WinUI3.Bluetooth
                 {
                     return;
                 }
-
-                OperationTimer = new System.Timers.Timer(30 * 1000);
-                OperationTimer.Elapsed += OperationTimer_Elapsed;
-                OperationTimer.Start();
             }
         }
 
@@ -234,12 +236,14 @@ namespace Wrench.API.WinUI3.Bluetooth
         #region Private methods
 
         /// <summary>
-        /// Runs on a thread-pool thread when the timeout passes; it only stops the timer and
-        /// reports Fail.
+        /// Runs on a thread-pool thread when the timeout passes; it stops the timer, clears the
+        /// update flags so a late drop into the bootloader is no longer followed, and reports Fail.
         /// </summary>
         private void OperationTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             OperationTimer.Stop();
+            IsFirmwareUpdating = false;
+            isBootloaderInitiated = false;
             completionCallback(FirmwareUpdateStatus.Fail, new ErrorCheck() { Error = "Unable to start bootloader", HasError = true });
         }
         /// <summary>

@@ -294,11 +294,11 @@ namespace Wrench.API.WinUI3.Bluetooth
             }
             else
             {
-                // The ID is uppercased with the current culture before sending, so "ab-1" is
+                // The ID is uppercased with the invariant culture before sending, so "ab-1" is
                 // written as "AB-1".
                 WrenchBluetoothConnector.Instance.WriteData(
                     "11",
-                    wrenchAssetID.ToUpper(),
+                    wrenchAssetID.ToUpperInvariant(),
                     (val, b) =>
                     {
                         if (b.HasError)

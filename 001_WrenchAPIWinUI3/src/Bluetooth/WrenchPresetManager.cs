@@ -372,9 +372,9 @@ namespace Wrench.API.WinUI3.Bluetooth
                             writeCallback(new ErrorCheck { HasError = true, Error = string.Join(Environment.NewLine, errors.Select(o => o.Error)) });
                             return;
                         }
-                        // Name payload: the two-digit ID, then the name as given, e.g. ID 5 and
-                        // "M8 BOLT" give "05M8 BOLT".
-                        String PresetName = preset.ID.ToString("00") + preset.Name;
+                        // Name payload: the two-digit ID, then the name as validated, upper-cased
+                        // and trimmed, e.g. ID 5 and "m8 bolt " give "05M8 BOLT".
+                        String PresetName = preset.ID.ToString("00") + preset.Name.ToUpper().Trim();
                         // Left-padded with '0' to the 5-character field that ReadPreset parses,
                         // e.g. a formatted "12.5" becomes "012.5".
                         String minTorqueValue = (preset.MinTorque).ToStringWithDotSeperator().PadLeft(5, '0');
@@ -1093,12 +1093,12 @@ namespace Wrench.API.WinUI3.Bluetooth
         }
 
         /// <summary>
-        /// Counts the characters after the first '.' of the current-culture string: 12.345 gives 3
-        /// and 12 gives 0.
+        /// Counts the characters after the first '.' of the invariant-culture string: 12.345 gives
+        /// 3 and 12 gives 0.
         /// </summary>
         private int GetPrecision(double value)
         {
-            string temp = value.ToString();
+            string temp = value.ToString(CultureInfo.InvariantCulture);
             if (!temp.Contains("."))
             {
                 return 0;

@@ -6,7 +6,8 @@
  * are reported through the callback with HasError set, and nothing is written. Enum settings are
  * sent as the enum's integer value in decimal text, so the numbers in ProtocolValues are what the
  * wrench receives. Backlight, the three torque modes and offset first read the wrench category
- * through a new WrenchIdentificationManager, and they write only from inside that read's callback.
+ * through a new WrenchIdentificationManager, and they write only from inside that read's callback;
+ * a failed read reaches the caller unchanged.
  */
 using Wrench.API.WinUI3.Models;
 using Wrench.API.WinUI3.Protocal;
@@ -263,6 +264,11 @@ namespace Wrench.API.WinUI3.Bluetooth {
 			// The whole write runs inside this callback, so writeCallback is called only after the
 			// category result has been delivered.
 			identificationFlow.ReadWrenchCategory( ( wrenchCategory, error ) => {
+				// A failed category read is passed on as it is, with no write.
+				if( error.HasError ) {
+					writeCallback( error );
+					return;
+				}
 				// Only Screwdriver, Micro and Standard wrenches support this setting.
 				if( wrenchCategory is not ( WrenchCategory.Screwdriver or WrenchCategory.MicroCTECH or WrenchCategory.Standard ) ) {
 					// Every other category gets this error and no write, including CTM, EBT,
@@ -294,6 +300,11 @@ namespace Wrench.API.WinUI3.Bluetooth {
 
 			var identificationFlow = new WrenchIdentificationManager();
 			identificationFlow.ReadWrenchCategory( ( wrenchCategory, error ) => {
+				// A failed category read is passed on as it is, with no write.
+				if( error.HasError ) {
+					writeCallback( error );
+					return;
+				}
 				// This is the same three-category gate as the backlight write: Screwdriver,
 				// MicroCTECH and Standard only.
 				if( wrenchCategory is not ( WrenchCategory.Screwdriver or WrenchCategory.MicroCTECH or WrenchCategory.Standard ) ) {
@@ -331,6 +342,11 @@ namespace Wrench.API.WinUI3.Bluetooth {
 
 			var identificationFlow = new WrenchIdentificationManager();
 			identificationFlow.ReadWrenchCategory( ( wrenchCategory, error ) => {
+				// A failed category read is passed on as it is, with no write.
+				if( error.HasError ) {
+					writeCallback( error );
+					return;
+				}
 				// Before choosing a code, the THEN mode applies the same category gate as the
 				// other mode writes.
 				if( wrenchCategory is not ( WrenchCategory.Screwdriver or WrenchCategory.MicroCTECH or WrenchCategory.Standard ) ) {
@@ -366,6 +382,11 @@ namespace Wrench.API.WinUI3.Bluetooth {
 
 			var identificationFlow = new WrenchIdentificationManager();
 			identificationFlow.ReadWrenchCategory( ( wrenchCategory, error ) => {
+				// A failed category read is passed on as it is, with no write.
+				if( error.HasError ) {
+					writeCallback( error );
+					return;
+				}
 				// The AND mode is also restricted to Screwdriver, MicroCTECH and Standard tools.
 				if( wrenchCategory is not ( WrenchCategory.Screwdriver or WrenchCategory.MicroCTECH or WrenchCategory.Standard ) ) {
 					writeCallback( new ErrorCheck() {
@@ -433,6 +454,11 @@ namespace Wrench.API.WinUI3.Bluetooth {
 			// Offset also waits for the category, but here only Screwdriver is refused; every
 			// other category, UNKNOWN included, goes on to the range check.
 			identificationFlow.ReadWrenchCategory( ( wrenchCategory, error ) => {
+				// A failed category read is passed on as it is, with no write.
+				if( error.HasError ) {
+					writeCallback( error );
+					return;
+				}
 				// This check comes first, so a screwdriver gets the screwdriver message even when
 				// the offset is also out of range.
 				if( wrenchCategory is WrenchCategory.Screwdriver ) {

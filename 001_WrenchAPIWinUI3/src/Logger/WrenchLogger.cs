@@ -4,7 +4,8 @@
  * callers never wait on disk I/O, and a background loop started by StartLogger drains the queue
  * into the current file. Both sides share the isLogging flag: StartLogger sets it and picks a new
  * file, StopLogger clears it, Log drops messages while it is false, and the writer loop exits
- * after its next drain once it sees false. The file helpers report results through an ErrorCheck
+ * after its next drain once it sees false; a StartLogger before then keeps that loop, which moves on
+ * to the new file. The file helpers report results through an ErrorCheck
  * passed to their callback instead of throwing.
  */
 using System.Collections.Concurrent;
@@ -29,6 +30,10 @@ namespace Wrench.API.WinUI3.Logger
         private string logFilePath;
         private string loggerFolderPath;
         private bool isLogging = false;
+        /// <summary>
+        /// True while a WriteLog loop runs; cleared by that loop as it ends.
+        /// </summary>
+        private bool isWriting = false;
 
         /// <summary>
         /// Creates the Logger folder once, when Instance is first read, so later file calls can
@@ -59,7 +64,17 @@ namespace Wrench.API.WinUI3.Logger
             // The file name is the local start time down to milliseconds plus .txt, so each
             // session gets its own file and the names sort by start time.
             logFilePath = Path.Join(loggerFolderPath, DateTime.Now.ToString("yy_MM_dd_HH_mm_ss_fff") + ".txt");
-            isLogging = true;
+            lock (lockObject)
+            {
+                isLogging = true;
+                // A writer loop still in its last pause after a stop carries on into the new
+                // file, so only one loop ever writes.
+                if (isWriting)
+                {
+                    return;
+                }
+                isWriting = true;
+            }
             Task.Run(() => WriteLog());
             return;
         }
@@ -218,9 +233,13 @@ namespace Wrench.API.WinUI3.Logger
                     // final pass reaches disk before the loop ends.
                     w.Flush();
 
-                    if (!isLogging)
+                    lock (lockObject)
                     {
-                        break;
+                        if (!isLogging)
+                        {
+                            isWriting = false;
+                            break;
+                        }
                     }
 
                     Thread.Sleep(100); // Prevent a tight loop when isLogging is true but no logs are enqueued

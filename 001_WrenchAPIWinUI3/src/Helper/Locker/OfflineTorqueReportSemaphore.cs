@@ -47,12 +47,15 @@ namespace Wrench.API.WinUI3.Helper.Locker
         internal void Release()
         {
             // The flag lets both the timer and normal completion call Release without freeing the
-            // shared gate twice.
-            if (IsExecutionInCriticalSection != false && IsExecutionInCriticalSection == true)
+            // shared gate twice; the lock keeps two threads from both seeing it set.
+            lock (lockObject)
             {
-                IsExecutionInCriticalSection = false;
-                timer.Stop();
-                GenericSemaphoreObject.Instance.GenericSemaphoreSlim.Release();
+                if (IsExecutionInCriticalSection != false && IsExecutionInCriticalSection == true)
+                {
+                    IsExecutionInCriticalSection = false;
+                    timer.Stop();
+                    GenericSemaphoreObject.Instance.GenericSemaphoreSlim.Release();
+                }
             }
         }
 

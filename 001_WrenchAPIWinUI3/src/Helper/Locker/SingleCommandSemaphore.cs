@@ -2,7 +2,7 @@
  * Holds the shared gate for one radio command, with a 40-second watchdog. WaitAsync takes the
  * gate, starts the timer and marks the gate held; Release, directly or through ResetRadio, stops
  * the timer and frees it. On timeout the connector is first told to fire its read callback, then
- * the gate is freed.
+ * the gate is freed; a tick that belongs to an earlier command frees nothing.
  */
 using System;
 using System.Threading;
@@ -18,6 +18,7 @@ namespace Wrench.API.WinUI3.Helper.Locker
         private static readonly object lockObject = new object();
 
         private bool isExecutionInCriticalSection = false;
+        private DateTime heldSince;
         System.Timers.Timer timer;
         public void ResetRadio()
         {
@@ -51,28 +52,42 @@ namespace Wrench.API.WinUI3.Helper.Locker
         internal void Release()
         {
             // The flag makes Release idempotent, so ResetRadio, normal completion and the timer
-            // can all reach it without freeing the shared gate twice.
-            if (isExecutionInCriticalSection != false && isExecutionInCriticalSection == true)
+            // can all reach it without freeing the shared gate twice; the lock keeps two threads
+            // from both seeing it set.
+            lock (lockObject)
             {
-                isExecutionInCriticalSection = false;
-                timer.Stop();
-                GenericSemaphoreObject.Instance.GenericSemaphoreSlim.Release();
+                if (isExecutionInCriticalSection != false && isExecutionInCriticalSection == true)
+                {
+                    isExecutionInCriticalSection = false;
+                    timer.Stop();
+                    GenericSemaphoreObject.Instance.GenericSemaphoreSlim.Release();
+                }
             }
         }
 
         internal async Task WaitAsync()
         {
             await GenericSemaphoreObject.Instance.GenericSemaphoreSlim.WaitAsync();
-            timer.Start();
-            isExecutionInCriticalSection = true;
+            lock (lockObject)
+            {
+                heldSince = DateTime.Now;
+                timer.Start();
+                isExecutionInCriticalSection = true;
+            }
         }
 
         void Timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // The callback runs while the gate is still held, so no other command can start before
-            // it returns.
-            WrenchBluetoothConnector.Instance.ForceReadCallbackInvokeDuetoreadTimeOut();
-            Release();
+            // it returns. A tick raised before the current command took the gate belongs to the
+            // command before it and is ignored.
+            lock (lockObject)
+            {
+                if (e.SignalTime <= heldSince)
+                    return;
+                WrenchBluetoothConnector.Instance.ForceReadCallbackInvokeDuetoreadTimeOut();
+                Release();
+            }
         }
     }
 }
