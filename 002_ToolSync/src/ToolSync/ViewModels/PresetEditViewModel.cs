@@ -33,7 +33,7 @@ namespace ToolSync.ViewModels
         private readonly UserRepository _userRepository;
         private ObservableCollection<string> _savedJobs;
         private Preset _preset;
-        private List<string> _users;
+        private List<string> _users = new List<string>();
         /// <summary>
         /// Tool capacity given by the caller. Zero turns off every capacity range check in
         /// SaveChanges; with 200 the allowed torque range is 20 to 200.
@@ -470,7 +470,7 @@ namespace ToolSync.ViewModels
             _preset.Direction = _preset.Direction ?? "CW";
 
             // The call is not awaited. The constructor goes straight on, and LoadUsersAsync
-            // assigns Users later, when its query completes.
+            // assigns Users later, when its query completes, keeping the entry added below.
             LoadUsersAsync();
             // Only the username of this object is used. It becomes an entry in the user list and
             // the preset's user when none is set.
@@ -531,13 +531,13 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Maps each returned User to its Username. A null result becomes an empty list, so after
-        /// completion Users is not null.
+        /// Maps each returned User to its Username, followed by the entries already in Users, such
+        /// as the default user. A null result adds no names.
         /// </summary>
         private async void LoadUsersAsync()
         {
             List<User> users = await _userRepository.GetAllUsersAsync();
-            Users = users?.Select(u => u.Username).ToList() ?? new List<string>();
+            Users = (users?.Select(u => u.Username) ?? Enumerable.Empty<string>()).Concat(Users).ToList();
         }
 
         /// <summary>
@@ -753,19 +753,19 @@ namespace ToolSync.ViewModels
                     preset.MaxSnugNM = preset.MaxSnug;
                     break;
                 // Each value is multiplied by 1.35582 and truncated by the int cast. Target 100
-                // gives 135, min 97 gives 131 and max 103 gives 139. MinSnug/MaxSnug apply the
-                // scaled offset to SnugTorque, while MinSnugNM/MaxSnugNM apply the unscaled
-                // offsetN to SnugTorqueNm. Snug 40 with offset 1 gives SnugTorqueNm 54, MinSnug
-                // 38, MaxSnug 41, MinSnugNM 53 and MaxSnugNM 55.
+                // gives 135, min 97 gives 131 and max 103 gives 139. MinSnug/MaxSnug apply offsetN
+                // to SnugTorque in the entered unit, and MinSnugNM/MaxSnugNM convert them. Snug 40
+                // with offset 1 gives SnugTorqueNm 54, MinSnug 39, MaxSnug 41, MinSnugNM 52 and
+                // MaxSnugNM 55.
                 case "ft⋅lbs":
                     preset.TargetTorqueNm = (int)(preset.TargetTorque * 1.35582f);
                     preset.SnugTorqueNm = (int)(preset.SnugTorque * 1.35582f);
                     preset.MinTorqueNm = (int)(preset.MinTorque * 1.35582f);
                     preset.MaxTorqueNm = (int)(preset.MaxTorque * 1.35582f);
-                    preset.MinSnug = (int)(preset.SnugTorque - (offsetN * 1.35582f));
-                    preset.MaxSnug = (int)(preset.SnugTorque + (offsetN * 1.35582f));
-                    preset.MinSnugNM = preset.SnugTorqueNm - offsetN;
-                    preset.MaxSnugNM = preset.SnugTorqueNm + offsetN;
+                    preset.MinSnug = preset.SnugTorque - offsetN;
+                    preset.MaxSnug = preset.SnugTorque + offsetN;
+                    preset.MinSnugNM = (int)(preset.MinSnug * 1.35582f);
+                    preset.MaxSnugNM = (int)(preset.MaxSnug * 1.35582f);
                     break;
                 // Same factor and same steps as the ft⋅lbs case.
                 case "lbf⋅ft":
@@ -773,10 +773,10 @@ namespace ToolSync.ViewModels
                     preset.SnugTorqueNm = (int)(preset.SnugTorque * 1.35582f);
                     preset.MinTorqueNm = (int)(preset.MinTorque * 1.35582f);
                     preset.MaxTorqueNm = (int)(preset.MaxTorque * 1.35582f);
-                    preset.MinSnug = (int)(preset.SnugTorque - (offsetN * 1.35582f));
-                    preset.MaxSnug = (int)(preset.SnugTorque + (offsetN * 1.35582f));
-                    preset.MinSnugNM = preset.SnugTorqueNm - offsetN;
-                    preset.MaxSnugNM = preset.SnugTorqueNm + offsetN;
+                    preset.MinSnug = preset.SnugTorque - offsetN;
+                    preset.MaxSnug = preset.SnugTorque + offsetN;
+                    preset.MinSnugNM = (int)(preset.MinSnug * 1.35582f);
+                    preset.MaxSnugNM = (int)(preset.MaxSnug * 1.35582f);
                     break;
                 // Factor 9.80665. Small targets lose their tolerance first: target 10 at 3% gives
                 // 30/100 = 0, so min, target and max are all 10 and each converts to 98.
@@ -785,10 +785,10 @@ namespace ToolSync.ViewModels
                     preset.SnugTorqueNm = (int)(preset.SnugTorque * 9.80665f);
                     preset.MinTorqueNm = (int)(preset.MinTorque * 9.80665f);
                     preset.MaxTorqueNm = (int)(preset.MaxTorque * 9.80665f);
-                    preset.MinSnug = (int)(preset.SnugTorque - (offsetN * 9.80665f));
-                    preset.MaxSnug = (int)(preset.SnugTorque + (offsetN * 9.80665f));
-                    preset.MinSnugNM = preset.SnugTorqueNm - offsetN;
-                    preset.MaxSnugNM = preset.SnugTorqueNm + offsetN;
+                    preset.MinSnug = preset.SnugTorque - offsetN;
+                    preset.MaxSnug = preset.SnugTorque + offsetN;
+                    preset.MinSnugNM = (int)(preset.MinSnug * 9.80665f);
+                    preset.MaxSnugNM = (int)(preset.MaxSnug * 9.80665f);
                     break;
             }
 

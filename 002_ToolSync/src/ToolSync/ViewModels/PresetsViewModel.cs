@@ -717,16 +717,16 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Saves the presets just read from the tool as a new job named "Tool Job", using the
-        /// ToolPresets collection as its Presets. It then selects that job, closes the tool panel
-        /// and opens the job edit dialog.
+        /// Saves the presets just read from the tool as a new job named "Tool Job", using a new
+        /// collection of the ToolPresets as its Presets, so the next read of the tool leaves the job
+        /// as it is. It then selects that job, closes the tool panel and opens the job edit dialog.
         /// </summary>
         private void SaveToolWorkGroup()
         {
             WorkGroup tempWorkGroup = new WorkGroup
             {
                 Name = "Tool Job",
-                Presets = ToolPresets
+                Presets = new ObservableCollection<Preset>(ToolPresets)
             };
 
             WorkGroups.Add(tempWorkGroup);
@@ -954,9 +954,9 @@ namespace ToolSync.ViewModels
         /// <summary>
         /// Sends the selected job to the tool. A Bluetooth connection takes priority: presets go
         /// one by one through the preset manager, and the method returns without touching the USB
-        /// path. Otherwise presets are checked, converted to text and sent in chunks over USB. They
-        /// are numbered after the tool's existing presets unless replacement cleared the tool
-        /// first.
+        /// path. Otherwise, with a USB connection, presets are checked, converted to text and sent in
+        /// chunks over USB. They are numbered after the tool's existing presets unless replacement
+        /// cleared the tool first.
         /// </summary>
         private async void SendWorkGroup()
         {
@@ -1003,6 +1003,11 @@ namespace ToolSync.ViewModels
                     }
                 }
                 MessageBox.Show("Job Sent to Tool");
+                return;
+            }
+            if (_serialPortService == null || !_serialPortService.IsConnected)
+            {
+                MessageBox.Show("Please connect to a tool.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
             // The USB path swaps the send button for a sending indicator. Every early return below

@@ -117,24 +117,24 @@ namespace ToolSync.ViewModels
         private void SaveChanges()
         {
             // The fields are checked in the order username, password, full name, and only the
-            // first null one is reported. The checks test for null only.
-            if (User.Username == null)
+            // first null or empty one is reported, such as a field typed into and then cleared.
+            if (string.IsNullOrEmpty(User.Username))
             {
                 MessageBox.Show("Name cannot be empty");
                 return;
-            } else if (User.Password == null)
+            } else if (string.IsNullOrEmpty(User.Password))
             {
                 MessageBox.Show("Password cannot be empty");
                 return;
-            } else if (User.Fullname == null)
+            } else if (string.IsNullOrEmpty(User.Fullname))
             {
                 MessageBox.Show("Fullname cannot be empty");
                 return;
             }
             // Usernames are stored in upper case, so "op1" is saved as "OP1".
             User.Username = User.Username.ToUpper();
-            // Closing happens only after the repository call returns. A null field leaves the
-            // dialog open for correction.
+            // Closing happens only after the repository call returns. A null or empty field
+            // leaves the dialog open for correction.
             _userRepository.AddOrUpdateUser(User);
             CloseWindow();
         }
