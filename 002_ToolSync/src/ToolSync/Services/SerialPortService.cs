@@ -77,11 +77,20 @@ namespace ToolSync.Services
         /// <summary>
         /// SerialPort raises this on a worker thread, not the UI thread, so DataReceived handlers
         /// must marshal to the dispatcher before touching UI. One message may arrive split across
-        /// several events, because ReadExisting returns only what is buffered so far.
+        /// several events, because ReadExisting returns only what is buffered so far. The port is
+        /// taken from the sender, since Disconnect may close it and clear the field meanwhile;
+        /// a port closed before the read has nothing left to raise.
         /// </summary>
         private void SerialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            receivedData = _serialPort.ReadExisting();
+            try
+            {
+                receivedData = ((SerialPort)sender).ReadExisting();
+            }
+            catch (InvalidOperationException)
+            {
+                return;
+            }
             OnDataReceived(receivedData);
         }
 

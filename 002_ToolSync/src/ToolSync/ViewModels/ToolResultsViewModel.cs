@@ -415,10 +415,16 @@ namespace ToolSync.ViewModels
 
             _serialPortService.SendData($"RS:RESULT:{resultNumber}");
 
-            // Polls every 5 ms. The loop ends only once the accumulated reply contains OK, which
-            // is taken as the end of the response.
+            // Polls every 5 ms. The loop ends once the accumulated reply contains OK, which is
+            // taken as the end of the response, or after five seconds with an error.
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 await Task.Delay(5);
             }
 
@@ -445,8 +451,14 @@ namespace ToolSync.ViewModels
 
             _serialPortService.SendData($"RS:GRAPH:{resultNumber}");
 
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 await Task.Delay(5);
             }
 
@@ -732,9 +744,19 @@ namespace ToolSync.ViewModels
 
                 _serialPortService.SendData(requestBuilder.ToString());
 
-                // Polls every 2 ms until OK appears in the accumulated reply.
+                // Polls every 2 ms until OK appears in the accumulated reply. After five seconds
+                // without it the run stops with an error and the save controls return.
+                DateTime deadline = DateTime.Now.AddSeconds(5);
                 while (!ReceivedData.Contains("OK"))
                 {
+                    if (DateTime.Now > deadline)
+                    {
+                        MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        ProgessVisibility = Visibility.Collapsed;
+                        SavingVisibility = Visibility.Visible;
+                        EnableButtons = true;
+                        return;
+                    }
                     await Task.Delay(2);
                 }
 
@@ -755,8 +777,17 @@ namespace ToolSync.ViewModels
 
                     _serialPortService.SendData(requestBuilder.ToString());
 
+                    deadline = DateTime.Now.AddSeconds(5);
                     while (!ReceivedData.Contains("OK"))
                     {
+                        if (DateTime.Now > deadline)
+                        {
+                            MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                            ProgessVisibility = Visibility.Collapsed;
+                            SavingVisibility = Visibility.Visible;
+                            EnableButtons = true;
+                            return;
+                        }
                         await Task.Delay(2);
                     }
 
@@ -783,8 +814,8 @@ namespace ToolSync.ViewModels
             }
 
             MessageBox.Show("Results have been saved successfully.", "Save Results", MessageBoxButton.OK, MessageBoxImage.Information);
-            // Progress is hidden and the save controls return only after every index has been
-            // processed.
+            // Progress is hidden and the save controls return here after every index has been
+            // processed, or earlier when the tool stops answering.
             ProgessVisibility = Visibility.Collapsed;
             SavingVisibility = Visibility.Visible;
 

@@ -145,20 +145,32 @@ namespace ToolSync.ViewModels
         {
             ReceivedData = string.Empty;
 
-            // The loop exits only once the text "Cal Points" has been received. There is no
-            // timeout, so a silent wrench keeps the method waiting.
+            // The loop exits once the text "Cal Points" has been received, or after five seconds
+            // with a message, so a silent wrench does not keep the method waiting.
             _serialPortService.SendData("RS:FACTORY");
 
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("Cal Points"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
                 await Task.Delay(10);
             }
             // ReceivedData is not cleared here, so the factory reply and the interval reply pile
             // up in one string, and both are handed to ParseToolInformation together.
             _serialPortService.SendData("SC:CINT");
 
+            deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("CINT"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
                 await Task.Delay(10);
             }
 
@@ -180,8 +192,14 @@ namespace ToolSync.ViewModels
             ReceivedData = string.Empty;
             //get date and time
             _serialPortService.SendData("DAT:C");
+            deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
                 await Task.Delay(10);
             }
 
@@ -203,9 +221,15 @@ namespace ToolSync.ViewModels
             _serialPortService.SendData("SC:TN:" + ToolInformation.BluetoothName);
 
             // Both waits here poll every 5 ms and await between checks, so the UI stays
-            // responsive.
+            // responsive, and give up after five seconds with a message.
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
                 await Task.Delay(5);
             }
 
@@ -215,8 +239,14 @@ namespace ToolSync.ViewModels
 
             _serialPortService.SendData("SC:COMMS:1");
 
+            deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
                 await Task.Delay(5);
             }
 
@@ -225,7 +255,7 @@ namespace ToolSync.ViewModels
             _toolRepository.AddOrUpdateTool(ToolInformation);
         }
 
-        private void UpdateCalibrationInterval()
+        private async void UpdateCalibrationInterval()
         {
             // The interval is counted in months from CalibrationDate. For example, 12 gives a date
             // one year later. AddMonths clamps to the month's end, so day 31 plus one month into a
@@ -248,16 +278,22 @@ namespace ToolSync.ViewModels
             _serialPortService.SendData($"SC:CINT:{ToolInformation.CalibrationInterval}");
 
 
-            // Thread.Sleep blocks the calling thread between checks instead of yielding, and the
-            // loop ends only when "OK" appears.
+            // Awaits between checks, so the UI stays responsive, and gives up after five seconds
+            // with a message.
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
-                System.Threading.Thread.Sleep(5);
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
+                await Task.Delay(5);
             }
             MessageBox.Show("Calibration interval updated successfully.");
         }
 
-        private void UpdatePassword()
+        private async void UpdatePassword()
         {
             // Exactly five characters that int.TryParse accepts are required, so "00042" passes
             // and "1234" fails on length.
@@ -271,9 +307,15 @@ namespace ToolSync.ViewModels
 
             _serialPortService.SendData($"SC:PASS0:{SupervisorPassword}");
 
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
-                System.Threading.Thread.Sleep(5);
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.");
+                    return;
+                }
+                await Task.Delay(5);
             }
             MessageBox.Show("Supervisor password updated successfully.");
         }
