@@ -91,6 +91,23 @@ public class DataJobsTests
     }
 
     [Fact]
+    public async Task ResultIsDeletedWithItsCurve()
+    {
+        var repository = new ResultRepository(new DatabaseContext());
+        var result = new Result { SerialNumber = "TG0006", Title = "Result 1", TimeStamp = new DateTime(2024, 8, 1, 9, 0, 0), PresetName = "P", PresetJob = "J", PresetUser = "U" };
+        repository.AddOrUpdateResultWithPreset(result, new Preset { Name = "P", Job = "J", User = "U" });
+        repository.AddOrUpdateResultGraph(new List<ResultGraph> { new() { ResultId = result.ID, TorqueNm = 50 }, new() { ResultId = result.ID, TorqueNm = 25 } });
+
+        // As the results screen deletes one: its curve, then the result; a result already gone is no error.
+        await repository.DeleteResultGraphsByResultId(result.ID);
+        await repository.DeleteResult(result.ID);
+        await new ResultRepository(new DatabaseContext()).DeleteResult(result.ID);
+
+        using var db = new DatabaseContext();
+        Assert.False(db.Results.Any(r => r.ID == result.ID) || db.ResultGraphs.Any(g => g.ResultId == result.ID));
+    }
+
+    [Fact]
     public void StatisticsOfFinalTorquesAgainstTheSharedTarget()
     {
         ObservableCollection<Result> Results(params (ushort Torque, int Target)[] results) =>
@@ -101,7 +118,8 @@ public class DataJobsTests
             stats.MinFinalTorque, stats.MaxFinalTorque, stats.TargetTorque, stats.UpperLimit, stats.LowerLimit,
             stats.ResultsAboveUpperLimit, stats.ResultsBelowLowerLimit, stats.PercentageOutOfRange));
         Assert.Equal(Math.Sqrt(5), stats.StandardDeviation, 12);
-        Assert.Equal(6 / (3 * Math.Sqrt(5)), stats.Cp3Sigma, 12);
+        // Cp measures the ±5% limits, not the observed spread, against the deviation.
+        Assert.Equal(5 / (3 * Math.Sqrt(5)), stats.Cp3Sigma, 12);
         Assert.Equal(1.5 / (3 * Math.Sqrt(5)), stats.Cpk3Sigma, 12);
 
         var flat = ResultStatistics.CalculateStatistics(Results((50, 50), (50, 50)));

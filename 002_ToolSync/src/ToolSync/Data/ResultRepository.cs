@@ -97,9 +97,13 @@ public class ResultRepository
         return await _context.Results.FindAsync(id);
     }
 
-    public async void DeleteResult(int id)
+    public async Task DeleteResult(int id)
     {
         var result = await _context.Results.FindAsync(id);
+        if (result == null)
+        {
+            return;
+        }
 
         _context.Results.Remove(result);
 
@@ -116,9 +120,13 @@ public class ResultRepository
         return await _context.ResultGraphs.FindAsync(id);
     }
 
-    public async void DeleteResultGraph(int id)
+    public async Task DeleteResultGraph(int id)
     {
         var resultGraph = await _context.ResultGraphs.FindAsync(id);
+        if (resultGraph == null)
+        {
+            return;
+        }
 
         _context.ResultGraphs.Remove(resultGraph);
 
@@ -126,7 +134,7 @@ public class ResultRepository
     }
 
     // Delete All records with a given result ID
-    public async void DeleteResultGraphsByResultId(int resultId)
+    public async Task DeleteResultGraphsByResultId(int resultId)
     {
         var resultGraphs = await _context.ResultGraphs.Where(rg => rg.ResultId == resultId).ToListAsync();
 

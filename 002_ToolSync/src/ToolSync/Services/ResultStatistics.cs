@@ -78,11 +78,11 @@ namespace ToolSync.Services
             double lowerLimit = targetTorque.HasValue ? targetTorque.Value * 0.95 : 0;
 
             // Calculate process capability metrics
-            double cp3Sigma = CalculateCp(finalTorques, mean, stddev, 3);
+            double cp3Sigma = CalculateCp(finalTorques, mean, stddev, upperLimit, lowerLimit, 3);
             // Cp and Cpk each change only in the divisor between 3 and 6 sigma, so the 6-sigma
             // values are exactly half the 3-sigma ones.
             double cpk3Sigma = CalculateCpk(finalTorques, mean, stddev, upperLimit, lowerLimit, 3);
-            double cp6Sigma = CalculateCp(finalTorques, mean, stddev, 6);
+            double cp6Sigma = CalculateCp(finalTorques, mean, stddev, upperLimit, lowerLimit, 6);
             double cpk6Sigma = CalculateCpk(finalTorques, mean, stddev, upperLimit, lowerLimit, 6);
 
             // Count results outside the target range and calculate percentage
@@ -131,17 +131,15 @@ namespace ToolSync.Services
             return Math.Sqrt(sum / values.Count); // Variance divided by count, then square root for std deviation
         }
 
-        private static double CalculateCp(List<ushort> values, double mean, double stddev, int sigma)
+        private static double CalculateCp(List<ushort> values, double mean, double stddev, double upperLimit, double lowerLimit, int sigma)
         {
             // Deviation is zero when all torques are equal, which includes a single result; the
             // NaN then displays as "Unavailable".
             if (stddev == 0) return double.NaN; // Avoid division by zero
 
-            double max = values.Max();
-            double min = values.Min();
-            // Uses the observed spread max - min rather than the limits. Example: min 48, max 52,
-            // stddev 1 and sigma 3 give 4 / 3 ≈ 1.333.
-            return (max - min) / (sigma * stddev); // Simplified Cp calculation
+            // Uses the width of the limits around the target. Example: limits 52.5 and 47.5,
+            // stddev 1 and sigma 3 give 5 / 3 ≈ 1.667.
+            return (upperLimit - lowerLimit) / (sigma * stddev); // Simplified Cp calculation
         }
 
 

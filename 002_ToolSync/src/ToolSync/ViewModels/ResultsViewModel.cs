@@ -513,9 +513,9 @@ namespace ToolSync.ViewModels
             LoadResultsAsync();
         }
         /// <summary>
-        /// Steps the graph to the result one ID lower, searching all of `ResultData` rather than
-        /// the filtered view, so a filtered-out row can be reached. Does nothing when no result is
-        /// selected.
+        /// Steps the graph to the result with the next lower ID, searching all of `ResultData`
+        /// rather than the filtered view, so a filtered-out row can be reached. Does nothing when
+        /// no result is selected.
         /// </summary>
         private void PreviousResultAsync()
         {
@@ -524,19 +524,17 @@ namespace ToolSync.ViewModels
                 int resultId = SelectedResult.ID;
                 if (ResultData.Any(r => r.ID < resultId))
                 {
-                    // Picks the exact ID minus one. With IDs 3, 4 and 7 and 7 selected, ID 6 is
-                    // not present, so the selection becomes null and `LoadGraph` shows its error
-                    // box.
-                    SelectedResult = ResultData.FirstOrDefault(r => r.ID == resultId - 1);
+                    // Picks the nearest lower ID. With IDs 3, 4 and 7 and 7 selected, it picks ID
+                    // 4.
+                    SelectedResult = ResultData.Where(r => r.ID < resultId).MaxBy(r => r.ID);
                 }
                 else if (ResultData.Any(r => r.ID == resultId))
                 {
-                    // Reached only when nothing has a smaller ID. It wraps to the result whose ID
-                    // equals the row count: with IDs 1 to 5 and 1 selected, it picks ID 5.
-                    SelectedResult = ResultData.FirstOrDefault(r => r.ID == ResultData.Count);
+                    // Reached only when nothing has a smaller ID. It wraps to the highest ID: with
+                    // IDs 2, 5 and 9 and 2 selected, it picks ID 9.
+                    SelectedResult = ResultData.MaxBy(r => r.ID);
                 }
-                // Redraws for the new selection; a null selection produces the "Result is Empty"
-                // message instead of a chart.
+                // Redraws for the new selection.
                 LoadGraph();
             }
         }
@@ -801,8 +799,8 @@ namespace ToolSync.ViewModels
             }
             else
             {
-                // Reached both when nothing is selected and when previous/next stepping left the
-                // selection null.
+                // Reached both when nothing is selected and when next stepping left the selection
+                // null.
                 MessageBox.Show("Result is Empty", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -837,7 +835,7 @@ namespace ToolSync.ViewModels
         /// Deletes the selected result and its graph rows after confirmation, then removes it from
         /// the list, which also drops it from the filtered view.
         /// </summary>
-        private void DeleteResult()
+        private async void DeleteResult()
         {
             if (SelectedResult == null)
             {
@@ -853,8 +851,8 @@ namespace ToolSync.ViewModels
             }
 
             // Graph rows for the ID are removed first, then the result row itself.
-            _resultRepository.DeleteResultGraphsByResultId(SelectedResult.ID);
-            _resultRepository.DeleteResult(SelectedResult.ID);
+            await _resultRepository.DeleteResultGraphsByResultId(SelectedResult.ID);
+            await _resultRepository.DeleteResult(SelectedResult.ID);
 
             // The same object is removed from the list, and the selection is cleared so the
             // previous/next commands and `DeleteResult` stop acting on it.
