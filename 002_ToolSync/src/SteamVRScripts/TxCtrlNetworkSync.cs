@@ -95,10 +95,23 @@ namespace SteamVRScripts
         [ClientRpc]
         void RpcHanldeControls(string type, NetworkInstanceId objectId)
         {
-            // The RPC reaches every client's copy of this player object; only the owning client
-            // records the ids and local references.
+            // The RPC reaches every client's copy of this player object. A remote copy keeps only
+            // the references, so OnDisable can destroy them; only the owning client records the
+            // ids and hides the models.
             if (isLocalPlayer == false)
+            {
+                GameObject remoteObj = ClientScene.FindLocalObject(objectId);
+                if (remoteObj != null)
+                {
+                    if (type == "Head")
+                        vrHeadCtrl = remoteObj;
+                    else if (type == "Right")
+                        vrRightCtrl = remoteObj;
+                    else if (type == "Left")
+                        vrLeftCtrl = remoteObj;
+                }
                 return;
+            }
         
             GameObject obj = ClientScene.FindLocalObject(objectId);
             if (obj != null)
@@ -222,12 +235,22 @@ namespace SteamVRScripts
         private void OnDisable () 
         {
             // Only remote copies seen on a client are destroyed here. The local player and
-            // server-only instances keep theirs.
+            // server-only instances keep theirs. On a host they are spawned server objects, so
+            // they are unspawned on every client as well.
             if (isLocalPlayer == false && isClient == true)
             {
-                Destroy(vrHeadCtrl);
-                Destroy(vrLeftCtrl);
-                Destroy(vrRightCtrl);
+                if (isServer == true)
+                {
+                    NetworkServer.Destroy(vrHeadCtrl);
+                    NetworkServer.Destroy(vrLeftCtrl);
+                    NetworkServer.Destroy(vrRightCtrl);
+                }
+                else
+                {
+                    Destroy(vrHeadCtrl);
+                    Destroy(vrLeftCtrl);
+                    Destroy(vrRightCtrl);
+                }
             }
         }
     

@@ -4,8 +4,8 @@
  * Once connected it shows the tool's versions, serial number, result count and any calibration
  * warning. The constructor copies the tool state the base class already holds, so coming back to
  * this screen while a tool is connected shows that tool. A five-second timer refreshes the port
- * list, but only while the serial link is down. Navigation commands pass a fixed screen key to one
- * shared NavigateCommand.
+ * list, but only while the serial link is down and this screen is shown. Navigation commands pass
+ * a fixed screen key to one shared NavigateCommand.
  */
 using System;
 using System.Collections.ObjectModel;
@@ -33,6 +33,7 @@ namespace ToolSync.ViewModels
         /// so the link is passed along to the next screen.
         /// </summary>
         private readonly NavigateCommand _navigateCommand;
+        private readonly NavigationStore _navigationStore;
         private readonly CsvUtility _csvUtility;
         private readonly DatabaseContext _dbContext;
         private readonly ToolRepository _toolRepository;
@@ -203,8 +204,20 @@ namespace ToolSync.ViewModels
 
             // The first tick comes after five seconds and then every five seconds, on a
             // thread-pool thread; that is why RefreshSerialPorts marshals its list changes to the
-            // dispatcher.
+            // dispatcher. The timer is disposed once another screen is shown; coming back builds
+            // a new view model with its own timer.
             _timer = new Timer(RefreshSerialPorts, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
+            _navigationStore = navigationStore;
+            _navigationStore.CurrentViewModelChanged += NavigationStore_CurrentViewModelChanged;
+        }
+
+        private void NavigationStore_CurrentViewModelChanged()
+        {
+            if (_navigationStore.CurrentViewModel != this)
+            {
+                _timer?.Dispose();
+                _navigationStore.CurrentViewModelChanged -= NavigationStore_CurrentViewModelChanged;
+            }
         }
 
         public ObservableCollection<string> AvailablePorts { get; }
@@ -810,10 +823,11 @@ namespace ToolSync.ViewModels
             _wrenchBluetoothConnector.ConnectionChangedEventHandler += ConnectionChangedEventHandler;
         }
         /// <summary>
-        /// Handles only the connected case. It reads the tool's serial number over Bluetooth, and
-        /// only when that read succeeds does it mark the shared BluetoothConnectionService as
-        /// connected and show the BLE panel in place of the USB one. A read error shows a message
-        /// box and leaves the status at "Connecting to device...".
+        /// On connect it reads the tool's serial number over Bluetooth, and only when that read
+        /// succeeds does it mark the shared BluetoothConnectionService as connected and show the
+        /// BLE panel in place of the USB one. A read error shows a message box and leaves the
+        /// status at "Connecting to device...". A failed attempt shows its error; a tool that drops
+        /// without one clears the BLE flag and brings the USB panel back.
         /// </summary>
         private void ConnectionChangedEventHandler(bool isConnected, string address, ErrorCheck errorCheck)
         {
@@ -834,6 +848,20 @@ namespace ToolSync.ViewModels
                         BLEVisibility = Visibility.Visible;
                     }
                 });
+            }
+            else
+            {
+                if (errorCheck.HasError)
+                {
+                    MessageBox.Show(errorCheck.Error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+                else
+                {
+                    BluetoothConnectionService.Instance.IsBLEConnected = false;
+                    USBVisibility = Visibility.Visible;
+                    BLEVisibility = Visibility.Collapsed;
+                }
+                BluetoothDeviceStatus = IsBLEConnected ? "Connected" : "Disconnected";
             }
         }
     }

@@ -77,9 +77,15 @@ namespace ControllerMenuExt.Scripts.Network
                 }
             } else
             {
-                receivedGameObject = NetworkServer.FindLocalObject(objId);
+                receivedGameObject = ClientScene.FindLocalObject(objId);
                 if(receivedGameObject != null)
+                {
                     receivedGameObject.name = name + "-remote";
+
+                    // Kept on remote copies as well, so OnDisable can destroy the gizmo.
+                    if (type == TxToolType.GIZMO_ROBOT_JOG)
+                        m_toolSphereRobotJogGizmo = receivedGameObject;
+                }
             }
         }
 
@@ -87,7 +93,12 @@ namespace ControllerMenuExt.Scripts.Network
         {
             if (!isLocalPlayer && isClient)
             {
-                Destroy(m_toolSphereRobotJogGizmo);
+                // On a host the gizmo is a spawned server object, so it is unspawned on every
+                // client as well.
+                if (isServer)
+                    NetworkServer.Destroy(m_toolSphereRobotJogGizmo);
+                else
+                    Destroy(m_toolSphereRobotJogGizmo);
             }
         }
 
