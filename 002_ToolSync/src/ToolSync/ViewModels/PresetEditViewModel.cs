@@ -649,8 +649,9 @@ namespace ToolSync.ViewModels
                 return;
             }
             // The comparisons are strict, so both ends of the range pass. With capacity 200,
-            // values of 20 and 200 are accepted, while 19 and 201 are rejected.
-            if(Capacity != 0)
+            // values of 20 and 200 are accepted, while 19 and 201 are rejected. The Angle mode check
+            // needs no capacity, so it runs with capacity 0 too.
+            if(Capacity != 0 || Preset.Mode == "Angle")
             {
                 switch (Preset.Mode)
                 {

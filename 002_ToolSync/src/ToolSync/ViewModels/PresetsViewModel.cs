@@ -4,8 +4,9 @@
  * Duplicate and Delete buttons so they act on jobs or on presets, and every local change is
  * written back through the work group repository. Presets are read from the tool and written to it
  * over USB as text commands. After each command the code polls ReceivedData, which the serial
- * DataReceived handler appends to, until a reply marker arrives. Over Bluetooth the job is written
- * through the wrench preset manager, one preset at a time, with a fixed pause after each.
+ * DataReceived handler appends to, until a reply marker arrives or 5 seconds pass. Over Bluetooth
+ * the job is written through the wrench preset manager, one preset at a time, with a fixed pause
+ * after each.
  */
 using System;
 using System.Collections.Generic;
@@ -532,8 +533,11 @@ namespace ToolSync.ViewModels
             GenerateQRCommand = new RelayCommand(GenerateQR);
             CloseToolPresetsCommand = new RelayCommand(() => ToolPresetVisibility = Visibility.Collapsed);
             // Deletes the tool slot of the highlighted tool preset, then reads the tool's presets
-            // again. SelectedToolPreset must be set before this runs.
-            DeleteToolPresetCommand = new RelayCommand(() => DeletePreset(SelectedToolPreset.PresetNumber));
+            // again. With no tool preset highlighted it does nothing.
+            DeleteToolPresetCommand = new RelayCommand(() =>
+            {
+                if (SelectedToolPreset != null) DeletePreset(SelectedToolPreset.PresetNumber);
+            });
             // Uses the same delete command as a single preset, but with the number 99.
             // HandlePresetReplacement sends that number too before it sets the count to zero.
             DeleteAllToolPresetsCommand = new RelayCommand(() => DeletePreset(99));
@@ -686,12 +690,20 @@ namespace ToolSync.ViewModels
                 _serialPortService.SendData($"TR:RPRESET:{i}");
                 
                 // Polls every 10 ms until the reply holds OK, or until EMPTY marks an unused slot.
+                // Without either within 5 seconds the read stops.
+                DateTime deadline = DateTime.Now.AddSeconds(5);
                 while (!ReceivedData.Contains("OK"))
                 {
                     await Task.Delay(10); // Wait for response
                     if (ReceivedData.Contains("EMPTY"))
                     {
                         break;
+                    }
+                    if (DateTime.Now > deadline)
+                    {
+                        MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        ToolPresetButtonVisibility = Visibility.Visible;
+                        return;
                     }
                 }
                 // Replies of 30 characters or fewer are not parsed, so an EMPTY slot adds nothing
@@ -970,11 +982,19 @@ namespace ToolSync.ViewModels
             {
                 if(ReplacePresets)
                 {
-                    // The Bluetooth delete-all request is started with an empty error callback,
-                    // and the loop below does not wait for it to finish.
+                    // The loop below waits for the Bluetooth delete-all to finish, and a failure
+                    // stops the send.
+                    TaskCompletionSource<ErrorCheck> deleted = new TaskCompletionSource<ErrorCheck>();
                     _wrenchPresetManager.DeleteAllPresets(error =>
                     {
+                        deleted.TrySetResult(error);
                     });
+                    ErrorCheck deleteError = await deleted.Task;
+                    if (deleteError.HasError)
+                    {
+                        MessageBox.Show(deleteError.Error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
                 }
                 for (int i = 0; i < SelectedWorkGroup.Presets.Count; i++)
                 {
@@ -996,7 +1016,13 @@ namespace ToolSync.ViewModels
                     }
                     else
                     {
-                        SendPresetToToolBLE(temp);
+                        // A failed write stops the send and is shown instead of the sent message.
+                        ErrorCheck writeError = await SendPresetToToolBLE(temp);
+                        if (writeError.HasError)
+                        {
+                            MessageBox.Show($"{temp.Name}: {writeError.Error}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
                         // A fixed 3-second pause after each Bluetooth write. A job of 10 sendable
                         // presets takes at least 30 seconds.
                         await Task.Delay(3000);
@@ -1015,7 +1041,12 @@ namespace ToolSync.ViewModels
             SendVisibility = Visibility.Hidden;
             SendingVisibility = Visibility.Visible;
 
-            if (!await HandlePresetReplacement()) return;
+            if (!await HandlePresetReplacement())
+            {
+                SendingVisibility = Visibility.Hidden;
+                SendVisibility = Visibility.Visible;
+                return;
+            }
 
             // The tool holds at most 50 presets. With 45 already on it and a 6-preset job, 51
             // exceeds the limit and nothing is sent.
@@ -1043,7 +1074,12 @@ namespace ToolSync.ViewModels
 
                 string presetString = ConvertPreset(preset);
 
-                await SendPresetToTool(presetString);
+                if (!await SendPresetToTool(presetString))
+                {
+                    SendingVisibility = Visibility.Hidden;
+                    SendVisibility = Visibility.Visible;
+                    return;
+                }
 
                 ToolPresetCount++; // Increment count after each send
             }
@@ -1057,7 +1093,8 @@ namespace ToolSync.ViewModels
 
         /// <summary>
         /// Either clears the tool and resets the count, waiting for the OK reply, or counts the
-        /// tool's presets if none have been counted yet. Both branches end by returning true.
+        /// tool's presets if none have been counted yet. It returns false, after telling the user,
+        /// when the tool does not answer within 5 seconds, and true otherwise.
         /// </summary>
         private async Task<bool> HandlePresetReplacement()
         {
@@ -1065,8 +1102,14 @@ namespace ToolSync.ViewModels
             {
                 ReceivedData = string.Empty;
                 _serialPortService.SendData("TR:DPRESET:99");
+                DateTime deadline = DateTime.Now.AddSeconds(5);
                 while (!ReceivedData.Contains("OK"))
                 {
+                    if (DateTime.Now > deadline)
+                    {
+                        MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return false;
+                    }
                     await Task.Delay(10);
                 }
                 ToolPresetCount = 0;                
@@ -1076,7 +1119,10 @@ namespace ToolSync.ViewModels
                 // Update ToolPreset Count
                 if (ToolPresetCount == 0)
                 {
-                    CountToolPresets();
+                    if (!await CountToolPresets())
+                    {
+                        return false;
+                    }
                 }
 
             }
@@ -1148,9 +1194,10 @@ namespace ToolSync.ViewModels
         /// <summary>
         /// Splits the preset text into 20-character blocks and sends each one as its own command,
         /// waiting for an OK before sending the next. A 60-character string gives chunkCount 3 and
-        /// sends blocks 0, 1 and 2.
+        /// sends blocks 0, 1 and 2. Without an OK within 5 seconds it tells the user and returns
+        /// false.
         /// </summary>
-        private async Task SendPresetToTool(string presetString)
+        private async Task<bool> SendPresetToTool(string presetString)
         {
             int chunkCount = presetString.Length / 20;
             for (int i = 0; i < chunkCount; i++)
@@ -1163,46 +1210,62 @@ namespace ToolSync.ViewModels
 
                 ReceivedData = string.Empty;
                 _serialPortService.SendData(command);
+                DateTime deadline = DateTime.Now.AddSeconds(5);
                 while (!ReceivedData.Contains("OK"))
                 {
+                    if (DateTime.Now > deadline)
+                    {
+                        MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return false;
+                    }
                     await Task.Delay(10); //Wait for response
                 }
 
             }
-          
+            return true;
         }
 
         /// <summary>
-        /// Converts the preset to the Bluetooth library's preset type and writes it with an empty
-        /// error callback. The method returns without waiting for the write to finish.
+        /// Converts the preset to the Bluetooth library's preset type and writes it. The task ends
+        /// with the write's result when the write finishes.
         /// </summary>
-        private void SendPresetToToolBLE(Preset preset)
+        private Task<ErrorCheck> SendPresetToToolBLE(Preset preset)
         {
             WrenchPreset wrenchPreset = ConvertPresetToWrenchPreset(preset);
+            TaskCompletionSource<ErrorCheck> written = new TaskCompletionSource<ErrorCheck>();
             _wrenchPresetManager.WritePreset(error =>
             {
+                written.TrySetResult(error);
             }, wrenchPreset);
+            return written.Task;
         }
 
         /// <summary>
-        /// Counts filled tool slots 0 to 49 in the same way as GetToolWorkGroup, but it blocks the
-        /// thread with Thread.Sleep and keeps no preset data. Only replies longer than 30
-        /// characters add to ToolPresetCount.
+        /// Counts filled tool slots 0 to 49 in the same way as GetToolWorkGroup, but it keeps no
+        /// preset data. Only replies longer than 30 characters add to ToolPresetCount. Without a
+        /// reply within 5 seconds it tells the user, clears the count and returns false.
         /// </summary>
-        private void CountToolPresets()
+        private async Task<bool> CountToolPresets()
         {
             ReceivedData = string.Empty;
             for (int i = 0; i < 50; i++)
             {
                 _serialPortService.SendData($"TR:RPRESET:{i}");
 
+                DateTime deadline = DateTime.Now.AddSeconds(5);
                 while (!ReceivedData.Contains("OK"))
                 {
                     if (ReceivedData.Contains("EMPTY"))
                     {
                         break;
                     }
-                    Thread.Sleep(10);
+                    if (DateTime.Now > deadline)
+                    {
+                        MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        ToolPresetCount = 0;
+                        return false;
+                    }
+                    await Task.Delay(10);
                 }
                 if (ReceivedData.Length > 30)
                 {
@@ -1210,6 +1273,7 @@ namespace ToolSync.ViewModels
                 }
                 ReceivedData = string.Empty;
             }
+            return true;
         }
 
         /// <summary>
@@ -1276,17 +1340,23 @@ namespace ToolSync.ViewModels
         }
 
         /// <summary>
-        /// Sends a delete for one tool slot and blocks the calling thread, polling every 10 ms
-        /// until OK appears. It then starts a fresh read of the tool's presets, which it does not
-        /// wait for.
+        /// Sends a delete for one tool slot and polls every 10 ms until OK appears, or tells the
+        /// user after 5 seconds without it. It then starts a fresh read of the tool's presets,
+        /// which it does not wait for.
         /// </summary>
-        private void DeletePreset(Int32 presetNumber)
+        private async void DeletePreset(Int32 presetNumber)
         {
             ReceivedData = string.Empty;
             _serialPortService.SendData($"TR:DPRESET:{presetNumber}");
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
-                Thread.Sleep(10); // Wait for response
+                if (DateTime.Now > deadline)
+                {
+                    MessageBox.Show("The tool did not answer.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+                await Task.Delay(10); // Wait for response
             }
             GetToolWorkGroup();
         }
