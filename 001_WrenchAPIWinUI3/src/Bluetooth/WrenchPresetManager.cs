@@ -40,7 +40,7 @@ namespace Wrench.API.WinUI3.Bluetooth
         /// This api is to read all the available preset id from the wrench
         /// eg: if preset 69,70,71,72 are available then the read api will return the list of int 69,70,71,72 (list type is List<int>)
         /// </summary>
-        internal async void ReadAllAvailablePresetIDs(Action<List<int>, ErrorCheck> readCallback)
+        public async void ReadAllAvailablePresetIDs(Action<List<int>, ErrorCheck> readCallback)
         {
             // Collects the indices whose name slot is occupied; the same list goes to the callback
             // on EOL or after the last index.

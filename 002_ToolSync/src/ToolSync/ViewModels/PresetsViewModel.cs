@@ -980,6 +980,7 @@ namespace ToolSync.ViewModels
 
             if(BluetoothConnectionService.Instance.IsBLEConnected)
             {
+                int firstSlot = 0;
                 if(ReplacePresets)
                 {
                     // The loop below waits for the Bluetooth delete-all to finish, and a failure
@@ -996,14 +997,28 @@ namespace ToolSync.ViewModels
                         return;
                     }
                 }
+                else
+                {
+                    // Without replacement the job goes after the tool's highest occupied slot, so
+                    // the presets already on the tool stay.
+                    TaskCompletionSource<(List<int>, ErrorCheck)> read = new TaskCompletionSource<(List<int>, ErrorCheck)>();
+                    _wrenchPresetManager.ReadAllAvailablePresetIDs((ids, error) => read.TrySetResult((ids, error)));
+                    (List<int> usedSlots, ErrorCheck readError) = await read.Task;
+                    if (readError.HasError)
+                    {
+                        MessageBox.Show(readError.Error, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
+                    }
+                    firstSlot = usedSlots.Count == 0 ? 0 : usedSlots.Max() + 1;
+                }
                 for (int i = 0; i < SelectedWorkGroup.Presets.Count; i++)
                 {
                     Preset temp = SelectedWorkGroup.Presets[i];
-                    // Over Bluetooth the slot number is the preset's index in the job. The number
-                    // is set even for presets that are skipped, so the slots of sent presets keep
-                    // their job positions, for example 0, 2, 3 when the preset at index 1 is
-                    // skipped.
-                    temp.PresetNumber = i;                    
+                    // Over Bluetooth the slot number is the first free slot plus the preset's index
+                    // in the job. The number is set even for presets that are skipped, so the slots
+                    // of sent presets keep their job positions, for example 0, 2, 3 when the preset
+                    // at index 1 is skipped.
+                    temp.PresetNumber = firstSlot + i;                    
                     if (temp.Mode == "TAM" || temp.Mode == "Audit")
                     {
                         MessageBox.Show("Audit or TAM Presents cannot be sent via Bluetooth. Skipping this preset.");
