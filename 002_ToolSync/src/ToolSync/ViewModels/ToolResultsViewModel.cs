@@ -58,8 +58,9 @@ namespace ToolSync.ViewModels
         private int _loadedResultIndex = -1;
         private ObservableCollection<ResultGraph> _resultGraphData;
         /// <summary>
-        /// Samples of the most recently loaded graph. LoadGraph converts their torque in place, and
-        /// SaveResult writes them to the database.
+        /// Samples of the most recently loaded graph, with torque in newton-metres as received.
+        /// LoadGraph plots a converted copy of each torque, and SaveResult writes them to the
+        /// database.
         /// </summary>
         private List<ResultGraph> _resultGraphs;
         /// <summary>
@@ -538,26 +539,27 @@ namespace ToolSync.ViewModels
                         angleTargetValue.Add(angleTargetVal);
                     }
 
-                    // Overwrites TorqueNm on the sample itself, so the ResultGraphs that
-                    // SaveResult writes hold the converted, rounded torque. ResultTorqueUnits
-                    // comes from LoadResult, so the result must be loaded first for the unit to
-                    // match.
+                    // Only the plotted point is converted, so the ResultGraphs that SaveResult
+                    // writes keep TorqueNm as received, as SaveAllResults stores it.
+                    // ResultTorqueUnits comes from LoadResult, so the result must be loaded first
+                    // for the unit to match.
+                    double torque = graph.TorqueNm;
                     switch (ResultTorqueUnits)
                     {
                         case "ft⋅lb":
-                            graph.TorqueNm = Math.Round(graph.TorqueNm * 0.737562);
+                            torque = Math.Round(graph.TorqueNm * 0.737562);
                             break;
                         case "lbf⋅ft":
-                            graph.TorqueNm = Math.Round(graph.TorqueNm * 0.737562);
+                            torque = Math.Round(graph.TorqueNm * 0.737562);
                             break;
                         case "Kgf-m":
-                            graph.TorqueNm = Math.Round(graph.TorqueNm * 0.101971);
+                            torque = Math.Round(graph.TorqueNm * 0.101971);
                             break;
                         case "N⋅m":
                             break;
                     }
 
-                    torqueValues.Add(graph.TorqueNm);
+                    torqueValues.Add(torque);
                     angleValues.Add(graph.AngleDeg);
                     motorTempValues.Add(graph.MotorTemp);
                     mosfetTempValues.Add(graph.MosfetTemp);
@@ -791,8 +793,8 @@ namespace ToolSync.ViewModels
                         await Task.Delay(2);
                     }
 
-                    // Parsed straight from the tool reply, without the unit conversion LoadGraph
-                    // applies, so these samples keep the torque values as received.
+                    // Parsed straight from the tool reply, so these samples keep the torque values
+                    // as received, as SaveResult stores them.
                     var resultGraphList = ParseGraphs(ReceivedData);
 
                     foreach (var resultGraph in resultGraphList)

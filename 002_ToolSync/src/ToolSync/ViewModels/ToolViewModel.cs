@@ -4,8 +4,8 @@
  * clock. It parses the reply into a Tool, stores it through ToolRepository and shows the clock
  * text. Each update command follows one exchange pattern. It empties ReceivedData, sends one text
  * command, then polls until the reply text shows up. DataReceived appends every incoming chunk to
- * ReceivedData, so that string is the state every exchange shares, and only one exchange should
- * run at a time.
+ * ReceivedData, so that string is the state every exchange shares, and an update is refused while
+ * another exchange still waits.
  */
 using System;
 using System.Linq;
@@ -40,6 +40,11 @@ namespace ToolSync.ViewModels
         private string _supervisorPassword;
         private string _toolDateTime;
         private Visibility _bluetoothNameVisibility;
+        /// <summary>
+        /// Set while an exchange waits for its reply, so an update pressed meanwhile is refused
+        /// instead of clearing the buffer that exchange is reading.
+        /// </summary>
+        private bool _isExchanging;
 
         public ICommand NavigateToLandingCommand { get; }
         public ICommand UpdateToolNameCommand { get; }
@@ -143,6 +148,7 @@ namespace ToolSync.ViewModels
 
         private async void GetToolInformation()
         {
+            _isExchanging = true;
             ReceivedData = string.Empty;
 
             // The loop exits once the text "Cal Points" has been received, or after five seconds
@@ -154,6 +160,7 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
@@ -168,6 +175,7 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
@@ -192,11 +200,13 @@ namespace ToolSync.ViewModels
             ReceivedData = string.Empty;
             //get date and time
             _serialPortService.SendData("DAT:C");
+            // The reply is one line, so the wait lasts until its line end has arrived after OK.
             deadline = DateTime.Now.AddSeconds(5);
-            while (!ReceivedData.Contains("OK"))
+            while (!ReceivedData.Contains("OK") || !ReceivedData.Contains('\n'))
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
@@ -205,10 +215,16 @@ namespace ToolSync.ViewModels
 
             // Parse the DateTime string
             ToolDateTime = ReceivedData.Replace("OK:", "").Trim();
+            _isExchanging = false;
         }
 
         private async void UpdateToolName()
         {
+            if (ToolInformation == null || _isExchanging)
+            {
+                MessageBox.Show("Please wait for the tool to answer.");
+                return;
+            }
             // The name is checked for length only, so 7 characters pass and 8 are rejected before
             // anything is sent.
             if (ToolInformation.BluetoothName.Length > 7)
@@ -217,6 +233,7 @@ namespace ToolSync.ViewModels
                 return;
             }
             
+            _isExchanging = true;
             ReceivedData = string.Empty;
             _serialPortService.SendData("SC:TN:" + ToolInformation.BluetoothName);
 
@@ -227,6 +244,7 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
@@ -244,12 +262,14 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
                 await Task.Delay(5);
             }
 
+            _isExchanging = false;
             MessageBox.Show("Tool name updated successfully.");
             // The name is saved to the database only after both commands have been acknowledged.
             _toolRepository.AddOrUpdateTool(ToolInformation);
@@ -257,6 +277,13 @@ namespace ToolSync.ViewModels
 
         private async void UpdateCalibrationInterval()
         {
+            if (ToolInformation == null || _isExchanging)
+            {
+                MessageBox.Show("Please wait for the tool to answer.");
+                return;
+            }
+            _isExchanging = true;
+
             // The interval is counted in months from CalibrationDate. For example, 12 gives a date
             // one year later. AddMonths clamps to the month's end, so day 31 plus one month into a
             // 30-day month lands on day 30. An interval of 0 clears the next date.
@@ -285,24 +312,32 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
                 await Task.Delay(5);
             }
+            _isExchanging = false;
             MessageBox.Show("Calibration interval updated successfully.");
         }
 
         private async void UpdatePassword()
         {
-            // Exactly five characters that int.TryParse accepts are required, so "00042" passes
-            // and "1234" fails on length.
-            if (SupervisorPassword.Length != 5 || !int.TryParse(SupervisorPassword, out int _))
+            if (_isExchanging)
+            {
+                MessageBox.Show("Please wait for the tool to answer.");
+                return;
+            }
+            // Exactly five digits are required, so "00042" passes, "1234" fails on length and
+            // "+1234" or " 1234" fail on the sign or space. An empty box fails as well.
+            if (SupervisorPassword?.Length != 5 || !int.TryParse(SupervisorPassword, System.Globalization.NumberStyles.None, null, out int _))
             {
                 MessageBox.Show("Supervisor password must be a 5 digit number between 00000-99999.");
                 return;
             }
 
+            _isExchanging = true;
             ReceivedData = string.Empty;
 
             _serialPortService.SendData($"SC:PASS0:{SupervisorPassword}");
@@ -312,16 +347,23 @@ namespace ToolSync.ViewModels
             {
                 if (DateTime.Now > deadline)
                 {
+                    _isExchanging = false;
                     MessageBox.Show("The tool did not answer.");
                     return;
                 }
                 await Task.Delay(5);
             }
+            _isExchanging = false;
             MessageBox.Show("Supervisor password updated successfully.");
         }
 
         private void UpdateDateTime()
         {
+            if (_isExchanging)
+            {
+                MessageBox.Show("Please wait for the tool to answer.");
+                return;
+            }
             DateTime currentDateTime = DateTime.Now;
 
             // Every field is two digits, separated by commas, with a two-digit year and a 24-hour

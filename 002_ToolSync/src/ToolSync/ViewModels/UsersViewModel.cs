@@ -203,10 +203,16 @@ namespace ToolSync.ViewModels
 
             _serialPortService.SendData("SC:USERS");
 
-            // Polls every 10 ms and awaits between checks. It continues only once "OK" has been
-            // received.
+            // Polls every 10 ms and awaits between checks. It continues once "OK" has been
+            // received, and after five seconds without it the summary says so instead.
+            DateTime deadline = DateTime.Now.AddSeconds(5);
             while (!ReceivedData.Contains("OK"))
             {
+                if (DateTime.Now > deadline)
+                {
+                    UsersOnTool = "The tool did not answer.";
+                    return;
+                }
                 await Task.Delay(10);
             }
 
