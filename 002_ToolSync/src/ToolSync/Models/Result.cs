@@ -18,7 +18,7 @@ using ToolSync.ViewModels;
 
 namespace ToolSync.Models
 {
-    public class Result
+    public class Result : INotifyPropertyChanged
     {
         private string comments;
 

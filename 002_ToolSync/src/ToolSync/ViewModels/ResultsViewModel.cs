@@ -539,8 +539,8 @@ namespace ToolSync.ViewModels
             }
         }
         /// <summary>
-        /// Mirror of `PreviousResultAsync`: it moves to the exact next ID over the unfiltered list
-        /// and wraps around at the highest ID.
+        /// Mirror of `PreviousResultAsync`: it moves to the nearest higher ID over the unfiltered
+        /// list and wraps around at the highest ID.
         /// </summary>
         private void NextResultAsync()
         {
@@ -549,15 +549,14 @@ namespace ToolSync.ViewModels
                 int resultId = SelectedResult.ID;
                 if (ResultData.Any(r => r.ID > resultId))
                 {
-                    // With IDs 1 to 5 and 3 selected, this selects ID 4. A gap in the IDs leaves
-                    // the selection null.
-                    SelectedResult = ResultData.FirstOrDefault(r => r.ID == resultId + 1);
+                    // With IDs 1 to 5 and 3 selected, this selects ID 4; with IDs 3, 4 and 7 and 4
+                    // selected, it selects ID 7.
+                    SelectedResult = ResultData.Where(r => r.ID > resultId).MinBy(r => r.ID);
                 }
                 else if (ResultData.Any(r => r.ID == resultId))
                 {
-                    // Wraps to the result with ID 1 whatever the lowest ID present actually is; if
-                    // no row has ID 1, the selection becomes null.
-                    SelectedResult = ResultData.FirstOrDefault(r => r.ID == 1);
+                    // Wraps to the lowest ID present, whatever it is.
+                    SelectedResult = ResultData.MinBy(r => r.ID);
                 }
                 LoadGraph();
             }
@@ -568,7 +567,17 @@ namespace ToolSync.ViewModels
         /// </summary>
         public async Task LoadResultsAsync()
         {
-            List<Result> results = await _resultRepository.GetAllResultsAsync();
+            List<Result> results;
+            try
+            {
+                results = await _resultRepository.GetAllResultsAsync();
+            }
+            catch (Exception ex)
+            {
+                // Nothing awaits the load, so a failed query is shown here rather than lost.
+                MessageBox.Show("Could not load the results: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             // Clearing the same instance keeps `ResultDataView` bound. Rows removed here keep any
             // handler attached on an earlier load.
             ResultData.Clear();
@@ -799,8 +808,7 @@ namespace ToolSync.ViewModels
             }
             else
             {
-                // Reached both when nothing is selected and when next stepping left the selection
-                // null.
+                // Reached when nothing is selected.
                 MessageBox.Show("Result is Empty", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -1006,15 +1014,25 @@ namespace ToolSync.ViewModels
                 // The header order must match the field order in the row line below; both list 15
                 // columns.
                 csv.AppendLine("Serial Number,Preset Name,User,Job,Torque Pass,Angle Pass,Timestamp,Direction,Target Torque,Final Torque,Torque Units,Final Angle,Angle Units,Error Code,Comments");
+                // Every field is quoted, with inner quotes doubled, so a comma, quote or line break
+                // in a name or comment stays inside its column.
+                string Field(object value) => "\"" + value?.ToString().Replace("\"", "\"\"") + "\"";
                 foreach (var result in filteredResults)
                 {
-                    // Fields are written as-is with commas between them and no quoting. Booleans
-                    // appear as True or False, and the timestamp uses the current culture's
-                    // default format.
-                    csv.AppendLine($"{result.SerialNumber},{result.PresetName},{result.PresetUser},{result.PresetJob},{result.TorquePass},{result.AnglePass},{result.TimeStamp},{result.Direction},{result.PresetTargetTorque},{result.FinalTorque},{result.TorqueUnits},{result.FinalAngle},{result.AngleUnits},{result.ErrorCode},{result.Comments}");
+                    // Booleans appear as True or False, and the timestamp uses the current
+                    // culture's default format.
+                    csv.AppendLine($"{Field(result.SerialNumber)},{Field(result.PresetName)},{Field(result.PresetUser)},{Field(result.PresetJob)},{Field(result.TorquePass)},{Field(result.AnglePass)},{Field(result.TimeStamp)},{Field(result.Direction)},{Field(result.PresetTargetTorque)},{Field(result.FinalTorque)},{Field(result.TorqueUnits)},{Field(result.FinalAngle)},{Field(result.AngleUnits)},{Field(result.ErrorCode)},{Field(result.Comments)}");
                 }
-                // Replaces any existing file at the chosen path with the full text in one write.
-                File.WriteAllText(saveFileDialog.FileName, csv.ToString());
+                // Replaces any existing file at the chosen path with the full text in one write; a
+                // file that cannot be written, such as one open in another program, is reported.
+                try
+                {
+                    File.WriteAllText(saveFileDialog.FileName, csv.ToString());
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    MessageBox.Show("Could not write the CSV file: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
         /// <summary>
