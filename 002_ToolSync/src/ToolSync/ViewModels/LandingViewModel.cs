@@ -55,7 +55,7 @@ namespace ToolSync.ViewModels
         private string _currentSerialNumber;
         /// <summary>
         /// Raw text from the serial port. The DataReceived handler only appends to it, so it grows
-        /// for as long as the view model lives.
+        /// for as long as the screen is shown.
         /// </summary>
         private string _receivedData;
         private bool _isConnected;
@@ -135,6 +135,9 @@ namespace ToolSync.ViewModels
             _serialPortService.DataReceived += SerialPortService_DataReceived;
             _wrenchBluetoothAdapter = WrenchBluetoothAdapter.Instance;
             _wrenchBluetoothConnector = WrenchBluetoothConnector.Instance;
+            // Both handlers are removed once another screen is shown and added again by the view
+            // model built when this screen comes back, so a tool that drops is seen here too.
+            _wrenchBluetoothConnector.ConnectionChangedEventHandler += ConnectionChangedEventHandler;
             _wrenchIdentificationManager = new WrenchIdentificationManager();
 
             _navigateCommand = new NavigateCommand(navigationStore, serialPortService);
@@ -216,6 +219,8 @@ namespace ToolSync.ViewModels
             if (_navigationStore.CurrentViewModel != this)
             {
                 _timer?.Dispose();
+                _serialPortService.DataReceived -= SerialPortService_DataReceived;
+                _wrenchBluetoothConnector!.ConnectionChangedEventHandler -= ConnectionChangedEventHandler;
                 _navigationStore.CurrentViewModelChanged -= NavigationStore_CurrentViewModelChanged;
             }
         }
@@ -781,13 +786,15 @@ namespace ToolSync.ViewModels
         /// <summary>
         /// Called for each advertisement. A device whose address is in DeviceList is skipped; a new
         /// one is added on the dispatcher and becomes the selection, so the most recently found
-        /// device is preselected. On error it only prefixes "Error: " to the ErrorCheck message.
+        /// device is preselected. On error it prefixes "Error: " to the ErrorCheck message and shows
+        /// it as the status.
         /// </summary>
         private void StartScanCallback(BluetoothDetail bluetoothDetail, ErrorCheck errorCheck)
         {
             if (errorCheck.HasError)
             {
                 errorCheck.Error = "Error: " + errorCheck.Error;
+                BluetoothDeviceStatus = errorCheck.Error;
             }
             else
             {
@@ -803,8 +810,8 @@ namespace ToolSync.ViewModels
         }
         /// <summary>
         /// Needs a selected device. Any open serial link is closed first, so USB and Bluetooth are
-        /// never both active; then the connector is asked to connect and the result handler is
-        /// subscribed.
+        /// never both active; then the connector is asked to connect. The result handler is
+        /// removed before it is added, so repeated presses leave it subscribed once.
         /// </summary>
         private void ConnectToDevice()
         {
@@ -820,6 +827,7 @@ namespace ToolSync.ViewModels
                 Disconnect();
             }
             _wrenchBluetoothConnector!.ConnectToDevice(SelectedBluetoothDevice);
+            _wrenchBluetoothConnector.ConnectionChangedEventHandler -= ConnectionChangedEventHandler;
             _wrenchBluetoothConnector.ConnectionChangedEventHandler += ConnectionChangedEventHandler;
         }
         /// <summary>

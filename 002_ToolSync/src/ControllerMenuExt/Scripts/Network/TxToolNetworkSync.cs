@@ -145,7 +145,7 @@ namespace ControllerMenuExt.Scripts.Network
                 }
                 else
                 {
-                    PSVRLogger.Log("RpcActivateRobotJog: Robot Jog gizmo was not found. id = " + sphereRobotJogGizmoId);
+                    PSVRLogger.Log("RpcActivateRobotJog: Robot Jog gizmo was not found. id = " + objId);
                 }
             }
         }
