@@ -1155,12 +1155,12 @@ namespace ToolSync.ViewModels
             double minimumPower = Capacity * 0.1;
             double maxPower = Capacity;
 
-            // If either tolerance is below its minimum, both are reset to 2 and 3. A preset with
-            // angle tolerance 1 and torque tolerance 10 ends up with torque tolerance 3.
+            // A tolerance below its minimum is raised to 2 or 3. A preset with angle tolerance 1
+            // and torque tolerance 10 ends up with angle tolerance 2 and torque tolerance 10.
             if (preset.AngleTolerance < 2 || preset.TorqueTolerance < 3)
             {
-                preset.AngleTolerance = 2;
-                preset.TorqueTolerance = 3;
+                preset.AngleTolerance = Math.Max(preset.AngleTolerance, (byte)2);
+                preset.TorqueTolerance = Math.Max(preset.TorqueTolerance, (byte)3);
                 MessageBox.Show("Tolerances set to minimum: 3% Torque, 2° Angle.");
             }
 
