@@ -296,10 +296,6 @@ namespace ToolSync.ViewModels
                 ToolInformation.NextCalibrationDate = null;
             }
 
-            // Unlike the name update, the database is written before the wrench confirms the
-            // change.
-            _toolRepository.AddOrUpdateTool(ToolInformation);
-
             ReceivedData = string.Empty;
 
             _serialPortService.SendData($"SC:CINT:{ToolInformation.CalibrationInterval}");
@@ -319,6 +315,9 @@ namespace ToolSync.ViewModels
                 await Task.Delay(5);
             }
             _isExchanging = false;
+            // As with the name update, the database is written only after the wrench confirms
+            // the change.
+            _toolRepository.AddOrUpdateTool(ToolInformation);
             MessageBox.Show("Calibration interval updated successfully.");
         }
 
