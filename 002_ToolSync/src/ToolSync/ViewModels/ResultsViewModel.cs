@@ -618,18 +618,17 @@ namespace ToolSync.ViewModels
                 var angleTargetValues = new ChartValues<double>();
                 double torqueTarget = 0;
                 double angleTarget = 0;
-                // Marks the first row, which is read only for its targets and its time label.
+                // Marks the first row, which is read only for its targets.
                 bool isFirstGraph = true;
 
                 foreach (var resultGraph in resultGraphs)
                 {
-                    // The first row adds a time label but no measured points. Labels and target
-                    // series therefore get one entry per row, while torque and angle get one per
-                    // later row.
+                    // The first row adds no time label and no measured points, so labels, torque
+                    // and angle get one entry per later row, each point under its own row's time.
+                    // Target series get one entry per row.
                     if (isFirstGraph)
                     {
                         isFirstGraph = false;
-                        timeLabels.Add(resultGraph.ElapsedTime.ToString());
                         torqueTarget = resultGraph.TorqueNm;
                         // A zero torque target adds nothing to the torque target series, so no
                         // yellow line is drawn. The same rule applies to the angle target below.
@@ -922,7 +921,7 @@ namespace ToolSync.ViewModels
                     else
                     {
                         // If EndTimeFilter is not chosen, set combinedEndDate to the end of that day
-                        combinedEndDate = combinedEndDate.Value.Add(new TimeSpan(23, 59, 59));
+                        combinedEndDate = combinedEndDate.Value.AddDays(1).AddTicks(-1);
                     }
                 }
 
@@ -932,8 +931,8 @@ namespace ToolSync.ViewModels
                 bool presetNameMatch = string.IsNullOrEmpty(PresetNameFilter) || r.PresetName?.IndexOf(PresetNameFilter, StringComparison.OrdinalIgnoreCase) >= 0;
                 bool userMatch = string.IsNullOrEmpty(UserFilter) || r.PresetUser?.IndexOf(UserFilter, StringComparison.OrdinalIgnoreCase) >= 0;
                 bool jobMatch = string.IsNullOrEmpty(JobFilter) || r.PresetJob?.IndexOf(JobFilter, StringComparison.OrdinalIgnoreCase) >= 0;
-                // Both bounds are inclusive. With no end time chosen, a row stamped exactly
-                // 23:59:59 on the end date is still kept.
+                // Both bounds are inclusive. With no end time chosen, a row stamped anywhere in
+                // the last second of the end date, such as 23:59:59.500, is still kept.
                 bool startDateMatch = !combinedStartDate.HasValue || r.TimeStamp >= combinedStartDate.Value;
                 bool endDateMatch = !combinedEndDate.HasValue || r.TimeStamp <= combinedEndDate.Value;
                 bool torquePassMatch = !TorquePassFilter.HasValue || r.TorquePass == TorquePassFilter.Value;
