@@ -483,17 +483,16 @@ namespace ToolSync.ViewModels
 
             bool isFirst = true;
 
-            // The first sample acts as a header: its torque and angle become the target values,
-            // and only its elapsed time is kept as a label. Every later sample becomes a plotted
-            // point. With three samples, labels gets 3 entries, torqueValues gets 2, and a nonzero
-            // torque target gets 3 identical points.
+            // The first sample acts as a header: its torque and angle become the target values.
+            // Every later sample becomes a plotted point under its own elapsed time. With three
+            // samples, labels and torqueValues get 2 entries, and a nonzero torque target gets 3
+            // identical points.
             foreach (var graph in ResultGraphs)
             {
                 if (isFirst == true)
                 {
                     isFirst = false;
 
-                    labels.Add(graph.ElapsedTime.ToString());
                     torqueTargetVal = graph.TorqueNm;
                     // A zero torque in the first sample means there is no target, so the target
                     // series stays empty for the whole curve.
@@ -568,8 +567,8 @@ namespace ToolSync.ViewModels
                 }
             }
 
-            // Labels come from the elapsed times collected above, one per sample including the
-            // first. A separator step of 20 draws a grid line every 20 label positions.
+            // Labels come from the elapsed times collected above, one per plotted sample. A
+            // separator step of 20 draws a grid line every 20 label positions.
             Axis xAxis = new Axis 
             { 
                 Title = "Elapsed Time (ms)", 
