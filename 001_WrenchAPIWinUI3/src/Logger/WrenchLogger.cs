@@ -4,9 +4,9 @@
  * callers never wait on disk I/O, and a background loop started by StartLogger drains the queue
  * into the current file. Both sides share the isLogging flag: StartLogger sets it and picks a new
  * file, StopLogger clears it, Log drops messages while it is false, and the writer loop exits
- * after its next drain once it sees false; a StartLogger before then keeps that loop, which moves on
- * to the new file. The file helpers report results through an ErrorCheck
- * passed to their callback instead of throwing.
+ * after its next drain once it sees false; a StartLogger before then keeps that loop, which
+ * moves on to the new file. The file helpers report results through an ErrorCheck passed to their
+ * callback instead of throwing.
  */
 using System.Collections.Concurrent;
 using System.Reflection;
