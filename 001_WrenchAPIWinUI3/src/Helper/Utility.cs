@@ -37,8 +37,7 @@ namespace Wrench.API.WinUI3.Helper
             // Reverses the four bytes to big-endian hex, parses it as an int and prints it as a
             // 32-character bit string. A word with the top bit set parses as a negative int, but
             // its base-2 string is still the same 32 bits, so the first character is the top bit.
-            string FloatandTimeDate = System.Convert.ToString(
-                 System.Convert.ToString(
+            string flagAndDateBits = System.Convert.ToString(
                   System.Convert.ToInt32(
                  System.BitConverter.ToString(
                      val.Take(4).ToList()
@@ -46,10 +45,10 @@ namespace Wrench.API.WinUI3.Helper
                          .ToArray()
                      )
                      .Replace("-", "")
-                    , 16), 2)).PadLeft(32, '0');
+                    , 16), 2).PadLeft(32, '0');
 
             // A first bit of 0 marks the final stored record.
-            if (FloatandTimeDate.First() == '0')
+            if (flagAndDateBits.First() == '0')
             {
                 torqueFasteningDetail.IsLastRecord = true;
             }
@@ -62,12 +61,12 @@ namespace Wrench.API.WinUI3.Helper
             // hour, 6-bit minute, 6-bit second. Example: bytes AD A7 9E 8D reverse to 0x8D9EA7AD;
             // top bit 1 means more records follow, then fields 3, 6, 15, 10, 30, 45 give year
             // 2021+3, month 6, day 15, 10:30:45.
-            int year = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(1).Take(5).ToArray()), 2) + 2021;
-            int month = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(6).Take(4).ToArray()), 2);
-            int date = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(10).Take(5).ToArray()), 2);
-            int hour = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(15).Take(5).ToArray()), 2);
-            int minute = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(20).Take(6).ToArray()), 2);
-            int secound = System.Convert.ToInt32(new string(FloatandTimeDate.Skip(26).Take(6).ToArray()), 2);
+            int year = System.Convert.ToInt32(new string(flagAndDateBits.Skip(1).Take(5).ToArray()), 2) + 2021;
+            int month = System.Convert.ToInt32(new string(flagAndDateBits.Skip(6).Take(4).ToArray()), 2);
+            int date = System.Convert.ToInt32(new string(flagAndDateBits.Skip(10).Take(5).ToArray()), 2);
+            int hour = System.Convert.ToInt32(new string(flagAndDateBits.Skip(15).Take(5).ToArray()), 2);
+            int minute = System.Convert.ToInt32(new string(flagAndDateBits.Skip(20).Take(6).ToArray()), 2);
+            int secound = System.Convert.ToInt32(new string(flagAndDateBits.Skip(26).Take(6).ToArray()), 2);
 
 
             // BitConverter reads the float in host byte order, which matches the packet's
@@ -105,15 +104,15 @@ namespace Wrench.API.WinUI3.Helper
             // Bit string of byte 16, most significant first: bit 7 torque pass flag, bit 6 angle
             // pass flag, bits 5-3 preset type, bits 2-0 unit. Example: 0xD1 = 11010001 gives both
             // flags 1, preset type 2, unit 1.
-            var GandTandUnits = System.Convert.ToString(val.Skip(16).Take(1).First(), 2).PadLeft(8, '0');
+            var statusPresetUnitBits = System.Convert.ToString(val.Skip(16).Take(1).First(), 2).PadLeft(8, '0');
 
-            int fMethod = System.Convert.ToInt32(GandTandUnits.First().ToString(), 2);
-            int fStaMethod = System.Convert.ToInt32(GandTandUnits.Skip(1).First().ToString(), 2);
-            int presetType = System.Convert.ToInt32(new string(GandTandUnits.Skip(2).Take(3).ToArray()), 2);
-            int units = System.Convert.ToInt32(new string(GandTandUnits.Skip(5).Take(3).ToArray()), 2);
+            int torqueStatusBit = System.Convert.ToInt32(statusPresetUnitBits.First().ToString(), 2);
+            int angleStatusBit = System.Convert.ToInt32(statusPresetUnitBits.Skip(1).First().ToString(), 2);
+            int presetType = System.Convert.ToInt32(new string(statusPresetUnitBits.Skip(2).Take(3).ToArray()), 2);
+            int units = System.Convert.ToInt32(new string(statusPresetUnitBits.Skip(5).Take(3).ToArray()), 2);
 
-            torqueFasteningDetail.AngleResultStatus = (1 == System.Convert.ToInt16(fStaMethod) ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
-            torqueFasteningDetail.TorqueResultStatus = (1 == System.Convert.ToInt16(fMethod) ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
+            torqueFasteningDetail.AngleResultStatus = (1 == angleStatusBit ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
+            torqueFasteningDetail.TorqueResultStatus = (1 == torqueStatusBit ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
             // The enum casts are unchecked, so codes with no matching member pass through as plain
             // numbers.
             torqueFasteningDetail.PresetType = (ProtocolValues.PresetType)presetType;
@@ -127,8 +126,7 @@ namespace Wrench.API.WinUI3.Helper
             // preset ID (0-63), next 9 batch count, last 9 cycle count (each 0-511). Example:
             // bytes 05 04 0C reverse to 0x0C0405, bits 000011 000000010 000000101, giving preset
             // 3, batch 2, cycle 5.
-            var ShiftNumb = System.Convert.ToString(
-                System.Convert.ToString(
+            var presetBatchCycleBits = System.Convert.ToString(
                  System.Convert.ToInt32(
                     System.BitConverter.ToString(
                         val.Skip(17)
@@ -138,12 +136,11 @@ namespace Wrench.API.WinUI3.Helper
                         .ToArray()
                         )
                         .Replace("-", "")
-                , 16), 2)
-                ).PadLeft(24, '0');
+                , 16), 2).PadLeft(24, '0');
 
-            var Do = System.Convert.ToInt32(new string(ShiftNumb.Take(6).ToArray()), 2).ToString();
-            torqueFasteningDetail.BatchCount = System.Convert.ToInt32(new string(ShiftNumb.Skip(6).Take(9).ToArray()), 2);
-            torqueFasteningDetail.CycleCount = System.Convert.ToInt32(new string(ShiftNumb.Skip(15).Take(9).ToArray()), 2);
+            var presetId = System.Convert.ToInt32(new string(presetBatchCycleBits.Take(6).ToArray()), 2).ToString();
+            torqueFasteningDetail.BatchCount = System.Convert.ToInt32(new string(presetBatchCycleBits.Skip(6).Take(9).ToArray()), 2);
+            torqueFasteningDetail.CycleCount = System.Convert.ToInt32(new string(presetBatchCycleBits.Skip(15).Take(9).ToArray()), 2);
 
             // Zero or negative peak torque counts as counter-clockwise.
             if (torqueFasteningDetail.PeakTorque > 0)
@@ -163,18 +160,18 @@ namespace Wrench.API.WinUI3.Helper
             // passes only when both flags are set.
             if (ProtocolValues.PresetType.Angle == torqueFasteningDetail.PresetType)
             {
-                torqueFasteningDetail.FinalResultStatus = (1 == System.Convert.ToInt16(fStaMethod) ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
+                torqueFasteningDetail.FinalResultStatus = (1 == angleStatusBit ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
             }
             else if (ProtocolValues.PresetType.Torque == torqueFasteningDetail.PresetType)
             {
-                torqueFasteningDetail.FinalResultStatus = (1 == System.Convert.ToInt16(fMethod) ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
+                torqueFasteningDetail.FinalResultStatus = (1 == torqueStatusBit ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
             }
             else
             {
-                torqueFasteningDetail.FinalResultStatus = (1 == System.Convert.ToInt16(fStaMethod) && 1 == System.Convert.ToInt16(fMethod) ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
+                torqueFasteningDetail.FinalResultStatus = (1 == angleStatusBit && 1 == torqueStatusBit ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail);
             }
 
-            torqueFasteningDetail.PresetID = Do;
+            torqueFasteningDetail.PresetID = presetId;
             return torqueFasteningDetail;
         }
 
@@ -202,13 +199,13 @@ namespace Wrench.API.WinUI3.Helper
             var valAscii = System.Text.Encoding.ASCII.GetString(val);
 
             var torqueStringStr = valAscii.Substring(0, 6);
-            var torqueUnitStr = System.Convert.ToInt32(valAscii.Substring(6, 1));
+            var torqueUnit = System.Convert.ToInt32(valAscii.Substring(6, 1));
             var targetTorquestringStr = valAscii.Substring(7, 5);
             var torqueResultStr = valAscii.Substring(12, 1);
 
             var presetIdStr = valAscii.Substring(13, 2);
             var cycleCountStr = valAscii.Substring(15, 3);
-            var presetTypeStr = System.Convert.ToInt32(valAscii.Substring(18, 1));
+            var presetType = System.Convert.ToInt32(valAscii.Substring(18, 1));
 
             torqueFasteningDetail.PeakTorque = Convert.ToDouble(torqueStringStr.Trim(), System.Globalization.CultureInfo.InvariantCulture);
 
@@ -220,13 +217,13 @@ namespace Wrench.API.WinUI3.Helper
             {
                 torqueFasteningDetail.PresetDirection = ProtocolValues.PresetDirection.CCW;
             }
-            torqueFasteningDetail.TorqueUnit = (ProtocolValues.Units)torqueUnitStr;
+            torqueFasteningDetail.TorqueUnit = (ProtocolValues.Units)torqueUnit;
             torqueFasteningDetail.TargetTorque = Convert.ToDouble(targetTorquestringStr.Trim(), System.Globalization.CultureInfo.InvariantCulture);
             // Any character other than P counts as a fail.
             torqueFasteningDetail.TorqueResultStatus = torqueResultStr == "P" ? ProtocolValues.FasteningStatus.Pass : ProtocolValues.FasteningStatus.Fail;
             torqueFasteningDetail.PresetID = presetIdStr;
             torqueFasteningDetail.CycleCount = System.Convert.ToInt32(cycleCountStr);
-            torqueFasteningDetail.PresetType = (ProtocolValues.PresetType)(presetTypeStr);
+            torqueFasteningDetail.PresetType = (ProtocolValues.PresetType)presetType;
             // The live layout has no timestamp field, so the record is stamped with the local time
             // at parsing and treated as the only record.
             torqueFasteningDetail.IsLastRecord = true;
@@ -237,8 +234,7 @@ namespace Wrench.API.WinUI3.Helper
         internal static string EncodeCommandID(string iD)
         {
             var bytesToEncode = Encoding.UTF8.GetBytes(iD);
-            var encodedText = Convert.ToBase64String(bytesToEncode);
-            return encodedText;
+            return Convert.ToBase64String(bytesToEncode);
         }
 
         /// <summary>
@@ -247,8 +243,7 @@ namespace Wrench.API.WinUI3.Helper
         internal static string DecodeCommandID(string iDEncoded)
         {
             var encodedDataAsBytes = Convert.FromBase64String(iDEncoded);
-            var returnValue = Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         /// <summary>
