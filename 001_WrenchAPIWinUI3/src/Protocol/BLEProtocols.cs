@@ -33,7 +33,7 @@ namespace Wrench.API.WinUI3.Protocol
         /// <summary>
         /// Guards the first creation of bLEProtocol in BLEProtocolObject.
         /// </summary>
-        private static readonly object lockObject1 = new object();
+        private static readonly object lockObject = new object();
 
         private Dictionary<string, byte[]> byteArrayCommunicationDataCollection = new Dictionary<string, byte[]>();
 
@@ -231,7 +231,7 @@ namespace Wrench.API.WinUI3.Protocol
             {
                 if (bLEProtocol == null)
                 {
-                    lock (lockObject1)
+                    lock (lockObject)
                     {
                         if (bLEProtocol == null)
                         {

@@ -46,7 +46,7 @@ namespace Wrench.API.WinUI3.Helper.Locker
         {
             // The flag guard stops a second Release from pushing the count above one, which a
             // SemaphoreSlim created without a maximum would otherwise allow.
-            if (isExecutionInCriticalSection != false && isExecutionInCriticalSection == true)
+            if (isExecutionInCriticalSection)
             {
                 isExecutionInCriticalSection = false;
                 semaphoreSlim.Release();

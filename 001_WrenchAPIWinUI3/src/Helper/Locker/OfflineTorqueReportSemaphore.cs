@@ -50,7 +50,7 @@ namespace Wrench.API.WinUI3.Helper.Locker
             // shared gate twice; the lock keeps two threads from both seeing it set.
             lock (lockObject)
             {
-                if (IsExecutionInCriticalSection != false && IsExecutionInCriticalSection == true)
+                if (IsExecutionInCriticalSection)
                 {
                     IsExecutionInCriticalSection = false;
                     timer.Stop();

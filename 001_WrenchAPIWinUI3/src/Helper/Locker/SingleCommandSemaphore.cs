@@ -56,7 +56,7 @@ namespace Wrench.API.WinUI3.Helper.Locker
             // from both seeing it set.
             lock (lockObject)
             {
-                if (isExecutionInCriticalSection != false && isExecutionInCriticalSection == true)
+                if (isExecutionInCriticalSection)
                 {
                     isExecutionInCriticalSection = false;
                     timer.Stop();
