@@ -1425,7 +1425,7 @@ namespace Wrench.API.WinUI3.Bluetooth
             try
             {
                 this.readCharacteristicCallback = writeCallback;
-                var writeResult = await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
+                await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
                 await Task.Delay(50);
             }
             catch (Exception ex)
@@ -1448,7 +1448,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                 if (command == "25")
                 {
                     WrenchLogger.Instance.Log($"{ActiveDeviceNameLoggingOnly} -- Command Write", $"{command}");
-                    var writeResult25 = await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
+                    await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
                     this.writeCharacteristic = null;
                     writeCallback("", new ErrorCheck { HasError = false });
                     return;
@@ -1460,7 +1460,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                 WrenchLogger.Instance.Log($"{ActiveDeviceNameLoggingOnly} -- Command Write", Encoding.ASCII.GetString(commandData));
                 this.ErrorCode = command;
                 this.readCharacteristicCallback = writeCallback;
-                var writeResult = await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
+                await this.writeCharacteristic.WriteValueAsync(commandData.AsBuffer());
                 // The 50 ms pause separates the command write from the status read that follows.
                 await Task.Delay(50);
 
@@ -1557,7 +1557,7 @@ namespace Wrench.API.WinUI3.Bluetooth
 
                     this.readCharacteristicCallback = readCallback;
                     // The callback is stored before the write so a fast reply still finds it.
-                    var writeResult = await this.writeCharacteristic.WriteValueAsync(Encoding.ASCII.GetBytes(data).AsBuffer());
+                    await this.writeCharacteristic.WriteValueAsync(Encoding.ASCII.GetBytes(data).AsBuffer());
                     WrenchLogger.Instance.Log($"{ActiveDeviceNameLoggingOnly} -- Command Read", $"{data}");
                     data = null;
                 }
