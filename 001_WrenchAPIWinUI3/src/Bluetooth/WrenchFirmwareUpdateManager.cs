@@ -305,7 +305,7 @@ namespace Wrench.API.WinUI3.Bluetooth
         {
             // This reply, like the window size and packet size replies, is checked by its first
             // byte instead.
-            if (Encoding.UTF8.GetBytes(arg1)[0] == 0x62)
+            if (Encoding.UTF8.GetBytes(arg1)[0] == BOOTLOADER_GET_PROTOCOL_VERSION)
             {
                 BLEProtocolObject.BootLoaderGetWindowSize(bootLoaderGetWindowSizeCallback);
                 return;
@@ -320,7 +320,7 @@ namespace Wrench.API.WinUI3.Bluetooth
             // The window size is read from the second byte before the first byte is checked.
             windowSize = bytes[1];
 
-            if (bytes[0] == 0x63)
+            if (bytes[0] == BOOTLOADER_GET_WINDOW_SIZE)
             {
                 BLEProtocolObject.BootLoaderGetPacketSize(bootLoaderGetPacketSizeCallback);
                 return;
@@ -334,7 +334,7 @@ namespace Wrench.API.WinUI3.Bluetooth
 
             packetSize = bytes[1];
 
-            if (bytes[0] == 0x64)
+            if (bytes[0] == BOOTLOADER_GET_PACKET_SIZE)
             {
                 BLEProtocolObject.BootLoaderBeginDataTransfer(bootLoaderBeginDataTransfer);
                 return;
@@ -378,7 +378,7 @@ namespace Wrench.API.WinUI3.Bluetooth
             // packet, with the gap wrapping at 256: seq 10 with reply 7 gives a difference of 3
             // and seq 7; seq 258 (low byte 2) with reply 250 gives -248, so seq drops by 8 to 250.
             // The last-window flag is cleared so that window is sent again.
-            if ((byte)valueseq != (byte)seq)
+            if (valueseq != (byte)seq)
             {
                 isLastWindowProcessing = false;
                 var seqDifference = (byte)seq - Convert.ToByte(arg1);

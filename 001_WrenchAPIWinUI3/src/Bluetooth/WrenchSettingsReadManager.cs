@@ -730,31 +730,31 @@ namespace Wrench.API.WinUI3.Bluetooth
         private List<UnitPrecision> GetsUnitsWithPrecision(int ftlbPrecision, int inlbPrecision, int inozPrecision, int nmPrecision, int kgcmPrecision, int kgmPrecision, int cnmPrecision)
         {
             var list = new List<UnitPrecision>();
-            if (ftlbPrecision != 4)
+            if (ftlbPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)ftlbPrecision, Unit = Units.FTLB });
             }
-            if (inlbPrecision != 4)
+            if (inlbPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)inlbPrecision, Unit = Units.INLB });
             }
-            if (inozPrecision != 4)
+            if (inozPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)inozPrecision, Unit = Units.INOZ });
             }
-            if (nmPrecision != 4)
+            if (nmPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)nmPrecision, Unit = Units.NM });
             }
-            if (kgcmPrecision != 4)
+            if (kgcmPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)kgcmPrecision, Unit = Units.KGCM });
             }
-            if (kgmPrecision != 4)
+            if (kgmPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)kgmPrecision, Unit = Units.KGM });
             }
-            if (cnmPrecision != 4)
+            if (cnmPrecision != (int)Precision.NotAvailable)
             {
                 list.Add(new UnitPrecision { Precision = (Precision)cnmPrecision, Unit = Units.CNM });
             }
@@ -809,7 +809,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                 // Convert.ToInt16 throws OverflowException for values outside -32768 to 32767,
                 // such as "40000", and then the callback is skipped. Values in range widen to int?
                 // for the callback.
-                readCallback.Invoke((Int16)Convert.ToInt16(val), b);
+                readCallback.Invoke(Convert.ToInt16(val), b);
             });
         }
     }
