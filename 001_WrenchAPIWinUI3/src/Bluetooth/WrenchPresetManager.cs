@@ -203,7 +203,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                             binStr = binStr.Insert(2, "0");
                             // The range count only bounds the sequence; TakeWhile stops after the
                             // 16-character string yields two 8-bit chunks.
-                            bList = Enumerable.Range(0, 268435455)
+                            bList = Enumerable.Range(0, int.MaxValue / 8)
                                     .Select(i => i * 8)
                                     .TakeWhile(i => i < binStr.Length)
                                     .Select(i => Convert.ToByte(binStr.Substring(i, 8), 2))
@@ -407,7 +407,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                             // has exactly 16 binary digits and splits into two full bytes, high
                             // byte first.
                             string binStr = Convert.ToString(BatchCountInBinary, 2);
-                            byte[] bytes = Enumerable.Range(0, 268435455)
+                            byte[] bytes = Enumerable.Range(0, int.MaxValue / 8)
                                                 .Select(i => i * 8)
                                                 .TakeWhile(i => i < binStr.Length)
                                                 .Select(i => Convert.ToByte(binStr.Substring(i, 8), 2))
@@ -509,8 +509,8 @@ namespace Wrench.API.WinUI3.Bluetooth
                                                     // hex padded to 3 digits, e.g. 480 becomes "1E0".
                                                     // This lets values up to 4095 ("FFF") fit, the cap
                                                     // the angle checks apply to this type.
-                                                    var minAngle = Convert.ToInt32(preset.MinAngle).ToString("X").ToString().PadLeft(3, '0');
-                                                    var maxAngle = Convert.ToInt32(preset.MaxAngle).ToString("X").ToString().PadLeft(3, '0');
+                                                    var minAngle = preset.MinAngle.ToString("X").PadLeft(3, '0');
+                                                    var maxAngle = preset.MaxAngle.ToString("X").PadLeft(3, '0');
                                                     // Same layout that ReadPreset parses: minimum and
                                                     // maximum prevailing torque, each padded to 5
                                                     // characters, followed by the two hex angles.
@@ -611,8 +611,8 @@ namespace Wrench.API.WinUI3.Bluetooth
                                             }
                                             else
                                             {
-                                                var minAngle = Convert.ToInt32(preset.MinAngle).ToString("X").ToString().PadLeft(3, '0');
-                                                var maxAngle = Convert.ToInt32(preset.MaxAngle).ToString("X").ToString().PadLeft(3, '0');
+                                                var minAngle = preset.MinAngle.ToString("X").PadLeft(3, '0');
+                                                var maxAngle = preset.MaxAngle.ToString("X").PadLeft(3, '0');
                                                 var tempString = preset.MinPrevailingTorque.ToStringWithDotSeperator().PadLeft(5, '0')
                                                     + preset.MaxPrevailingTorque.ToStringWithDotSeperator().PadLeft(5, '0')
                                                     + minAngle + maxAngle;
