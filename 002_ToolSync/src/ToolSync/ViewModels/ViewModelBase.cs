@@ -190,7 +190,7 @@ public class ViewModelBase : INotifyPropertyChanged
         string serialNumber = strings[0].Substring(strings[0].IndexOf(delimiter) + 1).Trim();
 
         // Extract type
-        bool serialType = strings[3].Substring(strings[3].IndexOf(delimiter) + 1).Trim() == "A" ? true : false;
+        bool isAdvanced = strings[3].Substring(strings[3].IndexOf(delimiter) + 1).Trim() == "A";
 
         // Extract display firmware version
         string displayFirmware = strings[5].Substring(strings[5].IndexOf(delimiter) + 1).Trim();
@@ -200,8 +200,8 @@ public class ViewModelBase : INotifyPropertyChanged
 
         string capacity = strings[7].Substring(strings[7].IndexOf(delimiter) + 1).Trim();
 
-        SerialNumber = serialNumber.ToString();
-        IsAdvanced = serialType;
+        SerialNumber = serialNumber;
+        IsAdvanced = isAdvanced;
         DisplayVersion = displayFirmware;
         MotorVersion = motorFirmware;
         // Int32.Parse throws FormatException on a non-numeric capacity, and the exception reaches
@@ -256,23 +256,23 @@ public class ViewModelBase : INotifyPropertyChanged
         };
 
         // Capacity
-        int converCapacity = Int32.Parse(strings[7].Substring(strings[7].IndexOf(delimiter) + 1).Trim());
+        int rawCapacity = Int32.Parse(strings[7].Substring(strings[7].IndexOf(delimiter) + 1).Trim());
         // Converts the capacity from N⋅m into the tool's unit and truncates it. For example, 200
         // with units 1 gives 200 × 0.737562 = 147.5, stored as 147. Units 0 keeps 200, and other
         // codes use × 0.101972.
         switch (newUnits)
         {
             case 0:
-                tool.Capacity = converCapacity;
+                tool.Capacity = rawCapacity;
                 break;
             case 1:
-                tool.Capacity = (int)(converCapacity * 0.737562);
+                tool.Capacity = (int)(rawCapacity * 0.737562);
                 break;
             case 2:
-                tool.Capacity = (int)(converCapacity * 0.737562);
+                tool.Capacity = (int)(rawCapacity * 0.737562);
                 break;
             default:
-                tool.Capacity = (int)(converCapacity * 0.101972);
+                tool.Capacity = (int)(rawCapacity * 0.101972);
                 break;
         }
 
@@ -323,19 +323,19 @@ public class ViewModelBase : INotifyPropertyChanged
         }
         else
         {
-            string result1 = lines[0].Trim();
+            string title = lines[0].Trim();
             // The title is renumbered only when it has exactly two space-separated parts and the
             // second part is an integer. For example, "Result 0" becomes "Result 1". Any other
             // title is kept as sent.
-            if (result1.Contains("Result"))
+            if (title.Contains("Result"))
             {
-                string[] parts = result1.Split(' ');
-                if (parts.Length == 2 && int.TryParse(parts[1], out int currentTitle))
+                string[] parts = title.Split(' ');
+                if (parts.Length == 2 && int.TryParse(parts[1], out int resultNumber))
                 {
-                    result1 = $"Result {currentTitle + 1}";
+                    title = $"Result {resultNumber + 1}";
                 }
             }
-            result.Title = result1;
+            result.Title = title;
             string hexLine = lines[1].Trim();
             // 46 hex characters are the 23 bytes read below, at offsets 0 to 45. A shorter record
             // returns a Result with only the title and serial number.
@@ -565,7 +565,7 @@ public class ViewModelBase : INotifyPropertyChanged
             // not read from the record. For example, a target of 90 and a tolerance of 5 give 85
             // and 95. A target forced to 0 gives a minimum of 0 and a maximum equal to the
             // tolerance.
-            presetObject.MinAngleDeg = Math.Max((float)0, (float)presetObject.TargetAngleDeg - (float)presetObject.AngleTolerance);
+            presetObject.MinAngleDeg = Math.Max(0f, presetObject.TargetAngleDeg - presetObject.AngleTolerance);
             if (presetObject.MinAngleDeg > 9999 || presetObject.MinAngleDeg < 1)
             {
                 presetObject.MinAngleDeg = 0;
@@ -1029,7 +1029,7 @@ public class ViewModelBase : INotifyPropertyChanged
         string torqueResult = torqueFasteningDetail.TorqueResultStatus.ToString();
         string finalResult = torqueFasteningDetail.FinalResultStatus.ToString();
 
-        var report1 = new TorqueReport
+        return new TorqueReport
         {
             TimeStamp = torqueFasteningDetail.CreatedDateTime,
             PresetID = torqueFasteningDetail.PresetID,
@@ -1046,7 +1046,6 @@ public class ViewModelBase : INotifyPropertyChanged
             Direction = torqueFasteningDetail.PresetDirection.ToString(),
             BatchCount = torqueFasteningDetail.BatchCount
         };
-        return report1;
     }
 
     // Unlock the tool
