@@ -215,10 +215,9 @@ namespace ToolSync.ViewModels
                 }
                 else
                 {
-                    Wrench.API.WinUI3.Models.WrenchRange wrenchRange = value;
                     // Builds one display string from the range, for example a minimum of 20 and a
                     // maximum of 100 give "20 - 100 " followed by the unit's text.
-                    BLEToolCapacity = $"{wrenchRange.MinTorque} - {wrenchRange.MaxTorque} {wrenchRange.NativeUnit}";
+                    BLEToolCapacity = $"{value.MinTorque} - {value.MaxTorque} {value.NativeUnit}";
                 }
             });
             _wrenchCalibrationManager.ReadLastCalibrationDate(delegate (DateTime? value, Wrench.API.WinUI3.Models.ErrorCheck errorCheck)

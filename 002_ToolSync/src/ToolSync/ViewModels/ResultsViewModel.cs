@@ -476,8 +476,8 @@ namespace ToolSync.ViewModels
             // interprets.
             NavigateToLandingCommand = new RelayCommand(() => _navigateCommand.Execute("Landing"));
 
-            PreviousResultCommand = new RelayCommand(() => PreviousResultAsync());
-            NextResultCommand = new RelayCommand(() => NextResultAsync());
+            PreviousResultCommand = new RelayCommand(() => PreviousResult());
+            NextResultCommand = new RelayCommand(() => NextResult());
             LoadGraphCommand = new RelayCommand(() => LoadGraph());
             ReturnToResultsCommand = new RelayCommand(() => BackToResults());
             ResetFiltersCommand = new RelayCommand(() => ResetFilters());
@@ -517,7 +517,7 @@ namespace ToolSync.ViewModels
         /// rather than the filtered view, so a filtered-out row can be reached. Does nothing when
         /// no result is selected.
         /// </summary>
-        private void PreviousResultAsync()
+        private void PreviousResult()
         {
             if (SelectedResult != null)
             {
@@ -539,10 +539,10 @@ namespace ToolSync.ViewModels
             }
         }
         /// <summary>
-        /// Mirror of `PreviousResultAsync`: it moves to the nearest higher ID over the unfiltered
+        /// Mirror of `PreviousResult`: it moves to the nearest higher ID over the unfiltered
         /// list and wraps around at the highest ID.
         /// </summary>
-        private void NextResultAsync()
+        private void NextResult()
         {
             if (SelectedResult != null)
             {
@@ -831,10 +831,10 @@ namespace ToolSync.ViewModels
             // Blocks until the lookup completes; if the row is gone, the comment is silently not
             // saved. The copy comes from its own context, since this one tracks the loaded rows.
             var repository = new ResultRepository(new DatabaseContext());
-            Result selectedResult = repository.GetResultAsync(result.ID).Result;
-            if (selectedResult != null)
+            Result storedResult = repository.GetResultAsync(result.ID).Result;
+            if (storedResult != null)
             {
-                selectedResult.Comments = result.Comments;
+                storedResult.Comments = result.Comments;
                 repository.Save();
             }
         }

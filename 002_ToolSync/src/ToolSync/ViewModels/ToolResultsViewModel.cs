@@ -515,7 +515,7 @@ namespace ToolSync.ViewModels
                                 break;
                         }
 
-                        torqueTargetValue.Add((double)torqueTargetVal);
+                        torqueTargetValue.Add(torqueTargetVal);
                     }
                     
                     angleTargetVal = graph.AngleDeg;
@@ -531,7 +531,7 @@ namespace ToolSync.ViewModels
                     // The target is repeated once per sample, so the target series is drawn as a
                     // flat line across the chart.
                     if (torqueTargetVal != 0){
-                        torqueTargetValue.Add((double)torqueTargetVal);
+                        torqueTargetValue.Add(torqueTargetVal);
                     }
                     
                     if (angleTargetVal != 0){
