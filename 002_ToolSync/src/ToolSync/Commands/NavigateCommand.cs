@@ -12,11 +12,11 @@ namespace ToolSync.Commands;
 
 public class NavigateCommand : CommandBase
 {
+    private readonly NavigationStore _navigationStore;
     /// <summary>
     /// Handed on unchanged to every view model created, so all screens share one serial port
     /// service.
     /// </summary>
-    private readonly NavigationStore _navigationStore;
     private readonly ISerialPortService _serialPortService;
 
     public NavigateCommand(NavigationStore navigationStore, ISerialPortService serialPortService)

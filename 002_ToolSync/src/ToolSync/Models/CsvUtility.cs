@@ -17,15 +17,15 @@ namespace ToolSync.Models
         {
             string companyName = "ToolOwner"; // Tool owners name
 
-            string documentPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             string date = DateTime.Now.Date.ToString("d", System.Globalization.CultureInfo.CurrentCulture);
             // Cultures that separate dates with other characters, such as dots, keep them
             // unchanged.
             date = date.Replace("/", "-");
 
-            string filePath = $"{companyName}\\{serialNumber}\\{date}\\";
+            string relativeFolderPath = $"{companyName}\\{serialNumber}\\{date}\\";
 
-            string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), filePath);
+            string folderPath = Path.Combine(desktopPath, relativeFolderPath);
 
             // Ensure the directory exists.
             Directory.CreateDirectory(folderPath);
