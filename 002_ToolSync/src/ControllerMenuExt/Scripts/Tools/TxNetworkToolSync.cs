@@ -107,10 +107,10 @@ namespace ControllerMenuExt.Scripts.Tools
             // null here anyway.
             if (isLocalPlayer) return;
 
-            GameObject laser = GetNetworkTool(handNetId, toolType);
-            if(laser != null)
+            GameObject tool = GetNetworkTool(handNetId, toolType);
+            if(tool != null)
             {
-                laser.GetComponent<TxToolController>().ActivateToolModel(activate);
+                tool.GetComponent<TxToolController>().ActivateToolModel(activate);
             }
             else
             {

@@ -207,8 +207,7 @@ namespace ControllerMenuExt.Scripts.Tools.Flashlight
 
         public override bool OnSerialize(NetworkWriter writer, bool forceAll)
         {
-            bool result = false;
-            return result;
+            return false;
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)

@@ -485,8 +485,7 @@ namespace ControllerMenuExt.Scripts.Tools.MeasureTool
         /// </summary>
         public override bool OnSerialize(NetworkWriter writer, bool forceAll)
         {
-            bool result = false;
-            return result;
+            return false;
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)

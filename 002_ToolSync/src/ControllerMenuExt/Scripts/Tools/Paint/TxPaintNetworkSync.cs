@@ -280,7 +280,7 @@ namespace ControllerMenuExt.Scripts.Tools.Paint
             // The command writers and the RPC writers use different second shorts. Don't copy a
             // header from one kind of writer to the other.
             networkWriter.Write((short)0);
-            networkWriter.Write((short)((ushort)5));
+            networkWriter.Write((short)5);
             networkWriter.WritePackedUInt32((uint)kCmdCmdStartPaint);
             // The receiver uses this netId to find the instance whose handler runs. Without it the
             // arguments can't be routed to this object.
@@ -312,7 +312,7 @@ namespace ControllerMenuExt.Scripts.Tools.Paint
 
             NetworkWriter networkWriter = new NetworkWriter();
             networkWriter.Write((short)0);
-            networkWriter.Write((short)((ushort)5));
+            networkWriter.Write((short)5);
             networkWriter.WritePackedUInt32((uint)kCmdCmdRemovePaint);
             networkWriter.Write(GetComponent<NetworkIdentity>().netId);
             networkWriter.Write(handNetId);
@@ -336,7 +336,7 @@ namespace ControllerMenuExt.Scripts.Tools.Paint
 
             NetworkWriter networkWriter = new NetworkWriter();
             networkWriter.Write((short)0);
-            networkWriter.Write((short)((ushort)5));
+            networkWriter.Write((short)5);
             networkWriter.WritePackedUInt32((uint)kCmdCmdUpdatePaintColor);
             networkWriter.Write(GetComponent<NetworkIdentity>().netId);
             networkWriter.Write(handNetId);
@@ -360,7 +360,7 @@ namespace ControllerMenuExt.Scripts.Tools.Paint
 
             NetworkWriter networkWriter = new NetworkWriter();
             networkWriter.Write((short)0);
-            networkWriter.Write((short)((ushort)5));
+            networkWriter.Write((short)5);
             networkWriter.WritePackedUInt32((uint)kCmdCmdUpdateBrushColor);
             networkWriter.Write(GetComponent<NetworkIdentity>().netId);
             networkWriter.Write(handNetId);
@@ -523,9 +523,7 @@ namespace ControllerMenuExt.Scripts.Tools.Paint
 
         public override bool OnSerialize(NetworkWriter writer, bool forceAll)
         {
-            bool flag = false;
-            bool flag2 = base.OnSerialize(writer, forceAll);
-            return flag || flag2;
+            return base.OnSerialize(writer, forceAll);
         }
 
         public override void OnDeserialize(NetworkReader reader, bool initialState)
