@@ -865,7 +865,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                             Address = item.bluetoothLEDevice.BluetoothAddress.UlongtoHex(),
                             AddressInUlong = item.bluetoothLEDevice.BluetoothAddress,
                             IsInRange = true,
-                            IsActive = bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == item.bluetoothLEDevice.BluetoothAddress.UlongtoHex() ? true : false
+                            IsActive = bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == item.bluetoothLEDevice.BluetoothAddress.UlongtoHex()
                         };
                         connectedDeviceList.Add(bluetoothDetail);
 
@@ -1158,7 +1158,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     Address = mcAdress,
                     AddressInUlong = bluetoothLEDevice.BluetoothAddress,
                     IsInRange = true,
-                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
+                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress
                 };
                 TorqueFasteningDetail torqueFasteningDetail = Utility.ParseOfflineTorque(input);
                 torqueFasteningDetail.ActiveBluetoothDetail = bluetoothDetail;
@@ -1255,7 +1255,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                     Address = mcAdress,
                     AddressInUlong = bluetoothLEDevice.BluetoothAddress,
                     IsInRange = true,
-                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress ? true : false
+                    IsActive = this.bluetoothLEDevice?.BluetoothAddress.UlongtoHex() == mcAdress
                 };
                 torqueFasteningDetail.ActiveBluetoothDetail = bluetoothDetail;
                 WrenchLogger.Instance.Log($"{sender.Service.Device.Name} -- BleStack LiveTorqueReport Received", $"Completed " + System.Text.Json.JsonSerializer.Serialize(torqueFasteningDetail));

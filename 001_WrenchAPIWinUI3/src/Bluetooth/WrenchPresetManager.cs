@@ -225,7 +225,7 @@ namespace Wrench.API.WinUI3.Bluetooth
                         wrenchPreset.BatchSize = int.Parse(torqueLimitDetail.Substring(12, 2));
                     }
                     // Only "1" enables the custom head length; any other character reads as false.
-                    wrenchPreset.UsePresetHeadLength = torqueLimitDetail.Substring(14, 1) == "1" ? true : false;
+                    wrenchPreset.UsePresetHeadLength = torqueLimitDetail.Substring(14, 1) == "1";
                     // A reply shorter than 16 characters has no direction/lock digit, and the
                     // preset then falls back to BOTHLockDisabled.
                     if (torqueLimitDetail.Length >= 16)
